@@ -1,6 +1,6 @@
 using System;
 using System.Drawing;
-using Grasshopper.Instances;
+using static Grasshopper.Instances;
 using Grasshopper.Kernel;
 
 namespace FacadeTools;

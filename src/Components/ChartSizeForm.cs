@@ -19,7 +19,8 @@ namespace FacadeTools.Components
         {
             Text = "Chart size";
             FormBorderStyle = FormBorderStyle.FixedDialog;
-            StartPosition = FormStartPosition.CursorLocation;
+            StartPosition = FormStartPosition.Manual;
+            Location = Cursor.Position;
             MinimizeBox = false;
             MaximizeBox = false;
             ShowInTaskbar = false;

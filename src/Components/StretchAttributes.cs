@@ -88,7 +88,7 @@ namespace FacadeTools.Components
         private void DrawAxis( Graphics graphics, RectangleF where, Color colour, string letter, StretchComponent.DivideAxis axis )
         {
             bool chosen = Host.Axis == axis;
-            bool decided = Host.Axis == StretchComponent.DivideAxis.Auto && Host.ResolvedAxis == axis;
+            bool decided = Host.Axis == StretchComponent.DivideAxis.Longest && Host.ResolvedAxis == axis;
             bool selected = Selected;
             bool locked = Owner.Locked;
             // An axis the user chose is drawn fully lit. An axis picked automatically is pale, a

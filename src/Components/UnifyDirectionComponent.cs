@@ -82,7 +82,7 @@ public sealed class UnifyDirectionComponent : GH_Component
 
     protected override void RegisterInputParams(GH_InputParamManager pManager)
     {
-        ArgumentNullException.ThrowIfNull(pManager);
+        if (pManager == null) throw new ArgumentNullException(nameof(pManager));
 
         pManager.AddCurveParameter(
             "Curve", "C",
@@ -103,7 +103,7 @@ public sealed class UnifyDirectionComponent : GH_Component
 
     protected override void RegisterOutputParams(GH_OutputParamManager pManager)
     {
-        ArgumentNullException.ThrowIfNull(pManager);
+        if (pManager == null) throw new ArgumentNullException(nameof(pManager));
 
         pManager.AddCurveParameter(
             "Curve", "C",
@@ -125,7 +125,7 @@ public sealed class UnifyDirectionComponent : GH_Component
 
     protected override void SolveInstance(IGH_DataAccess DA)
     {
-        ArgumentNullException.ThrowIfNull(DA);
+        if (DA == null) throw new ArgumentNullException(nameof(DA));
 
         // Nothing is output when the curve input yields no tree; the previous arrows are kept
         // rather than cleared, because the clear further down is never reached.
@@ -417,7 +417,7 @@ public sealed class UnifyDirectionComponent : GH_Component
     /// </summary>
     public override bool Write(GH_IO.Serialization.GH_IWriter writer)
     {
-        ArgumentNullException.ThrowIfNull(writer);
+        if (writer == null) throw new ArgumentNullException(nameof(writer));
 
         writer.SetBoolean("ShowDirections", _showDirections);
         writer.SetInt32("Rule", (int)_rule);
@@ -427,7 +427,7 @@ public sealed class UnifyDirectionComponent : GH_Component
 
     public override bool Read(GH_IO.Serialization.GH_IReader reader)
     {
-        ArgumentNullException.ThrowIfNull(reader);
+        if (reader == null) throw new ArgumentNullException(nameof(reader));
 
         // arrows default on, so only an explicitly saved preference turns them off
         bool show = true;

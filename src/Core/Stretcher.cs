@@ -198,7 +198,7 @@ public static class Stretcher
             for (var u = 0; u < target.Points.CountU; u++)
                 for (var v = 0; v < target.Points.CountV; v++)
                 {
-                    target.Points.GetPoint(u, v, out var point);
+                    target.Points.GetPoint(u, v, out Point3d point);
                     var offset = field.Offset(point);
                     if (!offset.IsZero)
                     {

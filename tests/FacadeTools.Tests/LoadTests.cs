@@ -1,0 +1,26 @@
+using System.Linq;
+using System.Xml.Linq;
+using FacadeTools;
+using Grasshopper;
+using Xunit;
+
+namespace FacadeTools.Tests
+{
+    public class LoadTests
+    {
+        [Fact]
+        public void PriorityLoadBrandsTheTabAndTheInfoCarriesTheVersion()
+        {
+            var loaded = Instances.ComponentServer.LoadAssembly(typeof(FacadeToolsPriority).Assembly);
+
+            Assert.NotNull(Instances.ComponentServer.GetCategoryIcon("Facade Tools"));
+            Assert.Equal("Facade", Instances.ComponentServer.GetCategoryShortName("Facade Tools"));
+            Assert.Equal('F', Instances.ComponentServer.GetCategorySymbolName("Facade Tools"));
+            Assert.Equal(7, loaded.Components.Count);
+            Assert.All(loaded.Components, c => Assert.Equal("Facade Tools", c.Category));
+
+            var project = XDocument.Load(Paths.Source("FacadeTools.csproj"));
+            Assert.Equal(project.Descendants("Version").Single().Value, loaded.Info.Version);
+        }
+    }
+}
