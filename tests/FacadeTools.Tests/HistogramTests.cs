@@ -1,0 +1,342 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using FacadeTools.Components;
+using FacadeTools.Core;
+using GH_IO.Serialization;
+using Grasshopper;
+using Grasshopper.GUI;
+using Grasshopper.GUI.Canvas;
+using Grasshopper.Kernel;
+using Xunit;
+
+namespace FacadeTools.Tests
+{
+    public class HistogramTests
+    {
+        static readonly object[] OneToTen = Enumerable.Range(1, 10).Select(i => (object)(double)i).ToArray();
+
+        static HistogramComponent Solved(GH_Document doc, object[] data, int bins = 5, double lower = 5, double upper = 95, double densest = 0)
+        {
+            var c = new HistogramComponent();
+            doc.AddObject(c, false);
+            c.Params.Input[0].SetPersistentData(data);
+            c.Params.Input[1].SetPersistentData(bins);
+            c.Params.Input[3].SetPersistentData(lower);
+            c.Params.Input[4].SetPersistentData(upper);
+            c.Params.Input[5].SetPersistentData(densest);
+            doc.NewSolution(true);
+            return c;
+        }
+
+        static List<object> Out(HistogramComponent c, int i) =>
+            c.Params.Output[i].VolatileData.AllData(true).Select(g => g.ScriptVariable()).ToList();
+
+        static ToolStripMenuItem Item(HistogramComponent c, string text)
+        {
+            var menu = new ContextMenuStrip();
+            c.AppendMenuItems(menu);
+            return menu.Items.OfType<ToolStripMenuItem>().First(i => i.Text == text);
+        }
+
+        static IEnumerable<Control> All(Control root) =>
+            root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+        /// <summary>Answers the next modal form of type T from a timer, as a user would.</summary>
+        static System.Windows.Forms.Timer Answer(Func<Form, bool> which, Action<Form> fill)
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += (s, e) =>
+            {
+                var form = Application.OpenForms.Cast<Form>().ToList().FirstOrDefault(which);
+                if (form == null) return;
+                timer.Stop();
+                fill(form);
+            };
+            timer.Start();
+            return timer;
+        }
+
+        static string Logged(Action action)
+        {
+            var before = Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(log);
+            try { action(); } finally { Console.SetOut(before); }
+            return log.ToString();
+        }
+
+        [Fact]
+        public void SolveBinsTheDataAndPlacesTheMarkers()
+        {
+            var c = Solved(new GH_Document(), OneToTen);
+
+            Assert.Equal(new[] { 1, 2.8, 4.6, 6.4, 8.2, 10 }, Out(c, 0).Cast<double>().Select(v => Math.Round(v, 9)));
+            Assert.Equal(new object[] { 2, 2, 2, 2, 2 }, Out(c, 1));
+            Assert.Equal(new object[] { 0.2, 0.2, 0.2, 0.2, 0.2 }, Out(c, 2));
+            Assert.Equal(1.45, (double)Out(c, 3).Single(), 9);
+            Assert.Equal(9.55, (double)Out(c, 4).Single(), 9);
+            Assert.Equal(0.8, (double)Out(c, 5).Single(), 9);
+            Assert.Equal(GH_RuntimeMessageLevel.Blank, c.RuntimeMessageLevel);
+        }
+
+        [Theory]
+        [InlineData(5, 95, 80, "", 1, 8, GH_RuntimeMessageLevel.Remark, "narrowest range holding 80% of the data")]
+        [InlineData(90, 10, 0, "", 1.9, 9.1, GH_RuntimeMessageLevel.Remark, "the two markers have been swapped")]
+        [InlineData(5, 95, 0, "NaN,Infinity", 1.45, 9.55, GH_RuntimeMessageLevel.Remark, "2 value(s) were not finite")]
+        [InlineData(5, 95, 0, "only NaN", 0, 0, GH_RuntimeMessageLevel.Warning, "No usable numbers in Data.")]
+        public void SolveExplainsWhatItDidWithTheInputs(double lower, double upper, double densest, string extra,
+            double atLower, double atUpper, GH_RuntimeMessageLevel level, string message)
+        {
+            var data = extra == "only NaN" ? new object[] { double.NaN }
+                : extra == "" ? OneToTen : OneToTen.Concat(new object[] { double.NaN, double.PositiveInfinity }).ToArray();
+            var c = Solved(new GH_Document(), data, 5, lower, upper, densest);
+
+            Assert.Contains(c.RuntimeMessages(level), m => m.Contains(message));
+            if (level == GH_RuntimeMessageLevel.Warning)
+            {
+                Assert.Empty(Out(c, 1));
+                return;
+            }
+            Assert.Equal(new object[] { 2, 2, 2, 2, 2 }, Out(c, 1));
+            Assert.Equal(atLower, (double)Out(c, 3).Single(), 9);
+            Assert.Equal(atUpper, (double)Out(c, 4).Single(), 9);
+            Assert.Equal(0.8, (double)Out(c, 5).Single(), 9);
+        }
+
+        static bool Any(Bitmap bmp, Rectangle area, Func<Color, bool> test)
+        {
+            for (int x = area.Left; x < area.Right; x++)
+                for (int y = area.Top; y < area.Bottom; y++)
+                    if (test(bmp.GetPixel(x, y))) return true;
+            return false;
+        }
+
+        [Fact]
+        public void TheChartIsDrawnUnderTheComponentAtItsSize()
+        {
+            var doc = new GH_Document();
+            var c = Solved(doc, OneToTen);
+            c.Params.Input[2].SetPersistentData(Color.FromArgb(0, 128, 0), Color.FromArgb(0, 0, 255));
+            doc.NewSolution(true);
+            var canvas = new GH_Canvas { Document = doc };
+            canvas.Viewport.VisibleRegion = new RectangleF(0, 0, 400, 400);
+            c.Attributes.PerformLayout();
+            var box = c.Attributes.Bounds;
+
+            using (var bmp = canvas.RenderToBitmap(400, 400))
+            {
+                // The chart: 340 x 200 from 3 px under the 160 px tall node; its plot from 46 to 330, 179 to 343.
+                Assert.Equal(new RectangleF(0, 0, 340, 363), box);
+                Assert.Equal(Color.FromArgb(252, 252, 252), bmp.GetPixel(2, 165));
+                Assert.Equal(Color.FromArgb(252, 252, 252), bmp.GetPixel(100, 361));
+                Assert.Equal(Color.FromArgb(212, 208, 200), bmp.GetPixel(341, 300));
+                Assert.Equal(Color.FromArgb(212, 208, 200), bmp.GetPixel(100, 364));
+                // The ramp: the first bar green, the last blue.
+                Assert.Equal(Color.FromArgb(0, 128, 0), bmp.GetPixel(50, 300));
+                Assert.Equal(Color.FromArgb(0, 0, 255), bmp.GetPixel(325, 300));
+                // The lower marker near x 60 in red, the axes' labels left of and under the plot, a count above bar 1.
+                Assert.True(Any(bmp, new Rectangle(58, 200, 5, 100), p => p.R > 100));
+                Assert.True(Any(bmp, new Rectangle(2, 179, 42, 164), p => p.R < 180));
+                Assert.True(Any(bmp, new Rectangle(46, 345, 284, 16), p => p.R < 180));
+                Assert.True(Any(bmp, new Rectangle(46, 164, 56, 14), p => p.R < 150 && Math.Abs(p.R - p.G) < 20));
+            }
+        }
+
+        class CountingCanvas : GH_Canvas
+        {
+            public int Refreshes;
+            public override void Refresh() { Refreshes++; base.Refresh(); }
+        }
+
+        [Fact]
+        public void MenuTogglesFlipWithAnUndoRecordAndRedraw()
+        {
+            var doc = new GH_Document();
+            var c = Solved(doc, OneToTen);
+            var canvas = new CountingCanvas { Document = doc };
+            Instances.ActiveCanvas = canvas;
+            try
+            {
+                var toggles = new (string Text, Func<bool> Value)[]
+                {
+                    ("Show bar counts", () => c.Options.ShowCounts),
+                    ("Vertical axis as percentage", () => c.Options.PercentAxis),
+                    ("Show percentile markers", () => c.Options.ShowBounds),
+                };
+                foreach (var (text, value) in toggles)
+                {
+                    Assert.True(Item(c, text).Checked);
+                    int undo = doc.UndoServer.UndoCount, refreshes = canvas.Refreshes;
+                    Item(c, text).PerformClick();
+                    Assert.False(value());
+                    Assert.False(Item(c, text).Checked);
+                    Assert.Equal(undo + 1, doc.UndoServer.UndoCount);
+                    Assert.True(canvas.Refreshes > refreshes);
+                }
+                doc.UndoServer.Undo(doc);
+                Assert.True(c.Options.ShowBounds);
+                Assert.False(c.Options.PercentAxis);
+            }
+            finally { Instances.ActiveCanvas = null; }
+        }
+
+        [Fact]
+        public void ExportWritesThePngAtTheScaleAndCopyReportsTheSameSize()
+        {
+            var c = Solved(new GH_Document(), OneToTen);
+            string path = Path.Combine(Path.GetTempPath(), "histogram-" + Guid.NewGuid().ToString("N") + ".png");
+            var item = Item(c, "Export PNG…").DropDownItems[1];
+            Assert.Equal("2×   680 × 400 px", item.Text);
+
+            string log;
+            using (Answer(f => f.Text == "Export chart as PNG", f =>
+            {
+                All(f).OfType<ComboBox>().Single(b => b.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+                All(f).OfType<Button>().Single(b => b.Text == "Save").PerformClick();
+            }))
+                log = Logged(() => item.PerformClick());
+            try
+            {
+                Assert.Contains("Histogram: chart exported to \"" + path + "\".", log);
+                using (var png = new Bitmap(path))
+                {
+                    Assert.Equal(new Size(680, 400), png.Size);
+                    // Bar 1 in the default colour at twice its place on the chart.
+                    Assert.Equal(ColourRamp.Default.ToArgb(), png.GetPixel(100, 300).ToArgb());
+                }
+            }
+            finally { File.Delete(path); }
+
+            log = Logged(() => Item(c, "Copy PNG to clipboard").DropDownItems[1].PerformClick());
+            Assert.Contains("Histogram: chart copied to the clipboard at 680 x 400 px.", log);
+        }
+
+        [Fact]
+        public void ChartSizeComesFromTheDialogTheResetAndTheGrip()
+        {
+            var doc = new GH_Document();
+            var c = Solved(doc, OneToTen);
+            var canvas = new GH_Canvas { Document = doc };
+
+            using (Answer(f => f is ChartSizeForm, f =>
+            {
+                var fields = All(f).OfType<NumericUpDown>().ToList();
+                fields[0].Value = 500;
+                fields[1].Value = 300;
+                All(f).OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+            }))
+                Item(c, "Set chart size…").PerformClick();
+            Assert.Equal(new Size(500, 300), c.ChartSize);
+            c.Attributes.PerformLayout();
+            Assert.Equal(new RectangleF(0, 0, 500, 463), c.Attributes.Bounds);
+
+            Item(c, "Reset chart size").PerformClick();
+            Assert.Equal(new Size(340, 200), c.ChartSize);
+
+            c.Attributes.PerformLayout();
+            var grip = new PointF(c.Attributes.Bounds.Right - 6, c.Attributes.Bounds.Bottom - 6);
+            int undo = doc.UndoServer.UndoCount;
+            Assert.Equal(GH_ObjectResponse.Capture, c.Attributes.RespondToMouseDown(canvas, new GH_CanvasMouseEvent(MouseButtons.Left, grip)));
+            c.Attributes.RespondToMouseMove(canvas, new GH_CanvasMouseEvent(MouseButtons.Left, new PointF(grip.X + 23, grip.Y + 7)));
+            Assert.Equal(new Size(360, 210), c.ChartSize);
+            c.Attributes.RespondToMouseMove(canvas, new GH_CanvasMouseEvent(MouseButtons.Left, new PointF(grip.X - 500, grip.Y - 500)));
+            Assert.Equal(new Size(180, 110), c.ChartSize);
+            Assert.Equal(GH_ObjectResponse.Release, c.Attributes.RespondToMouseUp(canvas, new GH_CanvasMouseEvent(MouseButtons.Left, grip)));
+            Assert.Equal(undo + 1, doc.UndoServer.UndoCount);
+            c.Attributes.PerformLayout();
+            Assert.Equal(new RectangleF(0, 0, 180, 273), c.Attributes.Bounds);
+        }
+
+        [Fact]
+        public void SizeAndTogglesAreSavedAndReadBack()
+        {
+            var c = Solved(new GH_Document(), OneToTen);
+            c.ChartSize = new Size(420, 260);
+            Item(c, "Show bar counts").PerformClick();
+            Item(c, "Vertical axis as percentage").PerformClick();
+
+            var w = new GH_LooseChunk("c");
+            c.Write(w);
+            var r = new GH_LooseChunk("c");
+            r.Deserialize_Xml(w.Serialize_Xml());
+            var c2 = new HistogramComponent();
+            c2.Read(r);
+
+            Assert.Equal(new Size(420, 260), c2.ChartSize);
+            Assert.False(c2.Options.ShowCounts);
+            Assert.False(c2.Options.PercentAxis);
+            Assert.True(c2.Options.ShowBounds);
+        }
+
+        [Theory]
+        [InlineData(100, 0, 8)]      // Sturges: ceil(log2 100) + 1
+        [InlineData(1, 0, 1)]        // one sample, one bin
+        [InlineData(10, 1000, 500)]  // a request is capped at 500
+        public void BinCountIsChosenFromTheDataOrCapped(int samples, int requested, int bins)
+        {
+            var model = HistogramModel.Build(Enumerable.Range(1, samples).Select(i => (double)i), requested, 5, 95);
+            Assert.Equal(bins, model.BinCount);
+            Assert.Equal(samples, model.Counts.Sum());
+        }
+
+        [Theory]
+        [InlineData(7, 6.65, 7.35)]
+        [InlineData(0, -0.5, 0.5)]
+        public void IdenticalValuesGetOnePaddedBin(double value, double low, double high)
+        {
+            var model = HistogramModel.Build(new[] { value, value, value }, 4, 5, 95);
+            Assert.Equal(new[] { 3 }, model.Counts);
+            Assert.Equal(low, model.Edges[0], 9);
+            Assert.Equal(high, model.Edges[1], 9);
+        }
+
+        [Fact]
+        public void PercentilesInterpolateBetweenRanksAndAreClampedAndOrdered()
+        {
+            var data = new double[] { 50, 10, 40, 20, 30 };
+            var model = HistogramModel.Build(data, 0, 150, 30);
+            Assert.Equal(30, model.LowerPercent);
+            Assert.Equal(100, model.UpperPercent);
+            Assert.Equal(22, model.LowerBound, 9);
+            Assert.Equal(50, model.UpperBound);
+            Assert.Equal(10, HistogramModel.Build(data, 0, -10, 50).LowerBound);
+            Assert.Equal(0.6, model.Coverage, 9);
+        }
+
+        [Theory]
+        [InlineData(40, 50, 52)]   // 40% of 6 rounds up to 3 values; of two equally narrow windows the left one
+        [InlineData(100, 0, 100)]  // everything
+        public void DensestRangeIsTheNarrowestWindowHoldingTheShare(double percent, double low, double high)
+        {
+            var model = HistogramModel.Build(new double[] { 100, 0, 53, 50, 52, 51 }, 0, 5, 95, percent);
+            Assert.True(model.UsesDensestInterval);
+            Assert.Equal(low, model.LowerBound);
+            Assert.Equal(high, model.UpperBound);
+        }
+
+        static readonly Color[] Stops = { Color.FromArgb(0, 0, 0), Color.FromArgb(200, 100, 0), Color.FromArgb(0, 0, 250) };
+
+        [Theory]
+        [InlineData(0.75, 100, 50, 125)]   // halfway between the second and third stops
+        [InlineData(1.0, 0, 0, 250)]       // the last stop exactly
+        [InlineData(double.NaN, 0, 0, 0)]  // the first
+        [InlineData(-3, 0, 0, 0)]
+        public void RampSamplesBetweenStops(double t, int r, int g, int b)
+        {
+            Assert.Equal(Color.FromArgb(r, g, b).ToArgb(), ColourRamp.Sample(Stops, t).ToArgb());
+        }
+
+        [Fact]
+        public void RampSpreadsEvenlyAndFallsBackToTheDefault()
+        {
+            Assert.Equal(Stops.Select(s => s.ToArgb()), ColourRamp.Spread(Stops, 3).Select(s => s.ToArgb()));
+            Assert.Equal(new[] { Stops[0] }, ColourRamp.Spread(Stops, 1));
+            Assert.Equal(new[] { ColourRamp.Default, ColourRamp.Default }, ColourRamp.Spread(new Color[0], 2));
+            Assert.Equal(Color.Red, ColourRamp.Sample(new[] { Color.Red }, 0.5));
+        }
+    }
+}
