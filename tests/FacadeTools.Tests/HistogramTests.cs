@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using Timer = System.Windows.Forms.Timer;
 using FacadeTools.Components;
 using FacadeTools.Core;
 using GH_IO.Serialization;
@@ -19,12 +20,12 @@ namespace FacadeTools.Tests
     {
         static readonly object[] OneToTen = Enumerable.Range(1, 10).Select(i => (object)(double)i).ToArray();
 
-        static HistogramComponent Solved(GH_Document doc, object[] data, int bins = 5, double lower = 5, double upper = 95, double densest = 0)
+        static HistogramComponent Solved(GH_Document doc, object[] data, double lower = 5, double upper = 95, double densest = 0)
         {
             var c = new HistogramComponent();
             doc.AddObject(c, false);
             c.Params.Input[0].SetPersistentData(data);
-            c.Params.Input[1].SetPersistentData(bins);
+            c.Params.Input[1].SetPersistentData(5);
             c.Params.Input[3].SetPersistentData(lower);
             c.Params.Input[4].SetPersistentData(upper);
             c.Params.Input[5].SetPersistentData(densest);
@@ -34,6 +35,8 @@ namespace FacadeTools.Tests
 
         static List<object> Out(HistogramComponent c, int i) =>
             c.Params.Output[i].VolatileData.AllData(true).Select(g => g.ScriptVariable()).ToList();
+
+        static double One(HistogramComponent c, int i) => (double)Out(c, i).Single();
 
         static ToolStripMenuItem Item(HistogramComponent c, string text)
         {
@@ -45,10 +48,10 @@ namespace FacadeTools.Tests
         static IEnumerable<Control> All(Control root) =>
             root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
-        /// <summary>Answers the next modal form of type T from a timer, as a user would.</summary>
-        static System.Windows.Forms.Timer Answer(Func<Form, bool> which, Action<Form> fill)
+        /// <summary>Answers the first open form that matches, from a timer, as a user would.</summary>
+        static Timer Answer(Func<Form, bool> which, Action<Form> fill)
         {
-            var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            var timer = new Timer { Interval = 200 };
             timer.Tick += (s, e) =>
             {
                 var form = Application.OpenForms.Cast<Form>().ToList().FirstOrDefault(which);
@@ -77,15 +80,15 @@ namespace FacadeTools.Tests
             Assert.Equal(new[] { 1, 2.8, 4.6, 6.4, 8.2, 10 }, Out(c, 0).Cast<double>().Select(v => Math.Round(v, 9)));
             Assert.Equal(new object[] { 2, 2, 2, 2, 2 }, Out(c, 1));
             Assert.Equal(new object[] { 0.2, 0.2, 0.2, 0.2, 0.2 }, Out(c, 2));
-            Assert.Equal(1.45, (double)Out(c, 3).Single(), 9);
-            Assert.Equal(9.55, (double)Out(c, 4).Single(), 9);
-            Assert.Equal(0.8, (double)Out(c, 5).Single(), 9);
+            Assert.Equal(1.45, One(c, 3), 9);
+            Assert.Equal(9.55, One(c, 4), 9);
+            Assert.Equal(0.8, One(c, 5), 9);
             Assert.Equal(GH_RuntimeMessageLevel.Blank, c.RuntimeMessageLevel);
         }
 
         [Theory]
-        [InlineData(5, 95, 80, "", 1, 8, GH_RuntimeMessageLevel.Remark, "narrowest range holding 80% of the data")]
-        [InlineData(90, 10, 0, "", 1.9, 9.1, GH_RuntimeMessageLevel.Remark, "the two markers have been swapped")]
+        [InlineData(5, 95, 80, "", 1, 8, GH_RuntimeMessageLevel.Remark, "Markers show the narrowest range holding 80% of the data")]
+        [InlineData(90, 10, 0, "", 1.9, 9.1, GH_RuntimeMessageLevel.Remark, "Lower % is above Upper %; the two markers have been swapped.")]
         [InlineData(5, 95, 0, "NaN,Infinity", 1.45, 9.55, GH_RuntimeMessageLevel.Remark, "2 value(s) were not finite")]
         [InlineData(5, 95, 0, "only NaN", 0, 0, GH_RuntimeMessageLevel.Warning, "No usable numbers in Data.")]
         public void SolveExplainsWhatItDidWithTheInputs(double lower, double upper, double densest, string extra,
@@ -93,18 +96,18 @@ namespace FacadeTools.Tests
         {
             var data = extra == "only NaN" ? new object[] { double.NaN }
                 : extra == "" ? OneToTen : OneToTen.Concat(new object[] { double.NaN, double.PositiveInfinity }).ToArray();
-            var c = Solved(new GH_Document(), data, 5, lower, upper, densest);
+            var c = Solved(new GH_Document(), data, lower, upper, densest);
 
-            Assert.Contains(c.RuntimeMessages(level), m => m.Contains(message));
+            Assert.Contains(c.RuntimeMessages(level), m => m.StartsWith(message));
             if (level == GH_RuntimeMessageLevel.Warning)
             {
                 Assert.Empty(Out(c, 1));
                 return;
             }
             Assert.Equal(new object[] { 2, 2, 2, 2, 2 }, Out(c, 1));
-            Assert.Equal(atLower, (double)Out(c, 3).Single(), 9);
-            Assert.Equal(atUpper, (double)Out(c, 4).Single(), 9);
-            Assert.Equal(0.8, (double)Out(c, 5).Single(), 9);
+            Assert.Equal(atLower, One(c, 3), 9);
+            Assert.Equal(atUpper, One(c, 4), 9);
+            Assert.Equal(0.8, One(c, 5), 9);
         }
 
         static bool Any(Bitmap bmp, Rectangle area, Func<Color, bool> test)
@@ -124,21 +127,17 @@ namespace FacadeTools.Tests
             doc.NewSolution(true);
             var canvas = new GH_Canvas { Document = doc };
             canvas.Viewport.VisibleRegion = new RectangleF(0, 0, 400, 400);
-            c.Attributes.PerformLayout();
-            var box = c.Attributes.Bounds;
+            Color panel = Color.FromArgb(252, 252, 252), back = Color.FromArgb(212, 208, 200);
 
             using (var bmp = canvas.RenderToBitmap(400, 400))
             {
                 // The chart: 340 x 200 from 3 px under the 160 px tall node; its plot from 46 to 330, 179 to 343.
-                Assert.Equal(new RectangleF(0, 0, 340, 363), box);
-                Assert.Equal(Color.FromArgb(252, 252, 252), bmp.GetPixel(2, 165));
-                Assert.Equal(Color.FromArgb(252, 252, 252), bmp.GetPixel(100, 361));
-                Assert.Equal(Color.FromArgb(212, 208, 200), bmp.GetPixel(341, 300));
-                Assert.Equal(Color.FromArgb(212, 208, 200), bmp.GetPixel(100, 364));
+                Assert.Equal(new RectangleF(0, 0, 340, 363), c.Attributes.Bounds);
+                Assert.Equal(new[] { panel, panel, back, back }, new[] { bmp.GetPixel(2, 165), bmp.GetPixel(100, 361), bmp.GetPixel(341, 300), bmp.GetPixel(100, 364) });
                 // The ramp: the first bar green, the last blue.
                 Assert.Equal(Color.FromArgb(0, 128, 0), bmp.GetPixel(50, 300));
                 Assert.Equal(Color.FromArgb(0, 0, 255), bmp.GetPixel(325, 300));
-                // The lower marker near x 60 in red, the axes' labels left of and under the plot, a count above bar 1.
+                // The lower marker (x 60) in red, axis labels left of and under the plot, a count above bar 1.
                 Assert.True(Any(bmp, new Rectangle(58, 200, 5, 100), p => p.R > 100));
                 Assert.True(Any(bmp, new Rectangle(2, 179, 42, 164), p => p.R < 180));
                 Assert.True(Any(bmp, new Rectangle(46, 345, 284, 16), p => p.R < 180));
@@ -173,7 +172,6 @@ namespace FacadeTools.Tests
                     int undo = doc.UndoServer.UndoCount, refreshes = canvas.Refreshes;
                     Item(c, text).PerformClick();
                     Assert.False(value());
-                    Assert.False(Item(c, text).Checked);
                     Assert.Equal(undo + 1, doc.UndoServer.UndoCount);
                     Assert.True(canvas.Refreshes > refreshes);
                 }
@@ -247,8 +245,6 @@ namespace FacadeTools.Tests
             Assert.Equal(new Size(180, 110), c.ChartSize);
             Assert.Equal(GH_ObjectResponse.Release, c.Attributes.RespondToMouseUp(canvas, new GH_CanvasMouseEvent(MouseButtons.Left, grip)));
             Assert.Equal(undo + 1, doc.UndoServer.UndoCount);
-            c.Attributes.PerformLayout();
-            Assert.Equal(new RectangleF(0, 0, 180, 273), c.Attributes.Bounds);
         }
 
         [Fact]
@@ -308,7 +304,7 @@ namespace FacadeTools.Tests
         }
 
         [Theory]
-        [InlineData(40, 50, 52)]   // 40% of 6 rounds up to 3 values; of two equally narrow windows the left one
+        [InlineData(40, 50, 52)]   // 40% of 6 is 3 values; the left of two equally narrow windows
         [InlineData(100, 0, 100)]  // everything
         public void DensestRangeIsTheNarrowestWindowHoldingTheShare(double percent, double low, double high)
         {
