@@ -47,7 +47,11 @@ namespace Grasshopper.Kernel
 
         // ---------------------------------------------------------------- messages
 
-        public void AddRuntimeMessage(GH_RuntimeMessageLevel level, string text) => _messages.Add((level, text));
+        /// <summary>Keeps a message for the solve; the same message twice is shown once.</summary>
+        public void AddRuntimeMessage(GH_RuntimeMessageLevel level, string text)
+        {
+            if (!_messages.Contains((level, text))) _messages.Add((level, text));
+        }
         public IList<string> RuntimeMessages(GH_RuntimeMessageLevel level) =>
             _messages.Where(m => m.Level == level).Select(m => m.Text).ToList();
         public GH_RuntimeMessageLevel RuntimeMessageLevel =>
