@@ -343,6 +343,8 @@ namespace FacadeTools.Core
 
             var points = new List<Point3d>(parameters.Length);
             foreach (var t in parameters) points.Add(trimmed.PointAt(t));
+            // DivideByCount leaves out a closed curve's end, yet the last sample must be the span's end.
+            if (trimmed.IsClosed) points.Add(trimmed.PointAtEnd);
             return points;
         }
 
