@@ -95,7 +95,7 @@ namespace Grasshopper.Kernel
                     ? lead.VolatileData.Paths[Math.Min(b, lead.VolatileData.PathCount - 1)]
                     : new GH_Path(0);
                 var items = shaped.Where(p => p.Access == GH_ParamAccess.item).ToList();
-                int count = items.Count == 0 ? 1 : items.Max(p => Branch(p, b).Count);
+                int count = items.Count == 0 ? 1 : Math.Max(1, items.Max(p => Branch(p, b).Count));
                 for (int k = 0; k < count; k++)
                 {
                     access.Begin(b, k, path, count > 1 ? path.AppendElement(k) : path);
