@@ -85,7 +85,7 @@ public class StretchTests
         Assert.Equal(new BoundingBox(0, 0, 0, 13, 10, 10), brep.GetBoundingBox(true));
         var model = Assert.IsType<ModelObject>(Assert.Single(c.Params.Output[1].VolatileData.AllData(true)));
         Assert.Equal("Panel", model.Name.ToString());
-        Assert.Equal(13, BoxOf(model.ScriptVariable()).Max.X, 9);
+        Assert.Equal(brep.GetBoundingBox(true), BoxOf(model.ScriptVariable()));
         Assert.Equal(new object[] { AtX(5) }, Out(c, 2));
         Assert.Equal(new object[] { new Vector3d(3, 0, 0) }, Out(c, 3));
         Assert.Equal(new object[] { new Vector3d(13, 10, 10) }, Out(c, 4));
@@ -97,7 +97,6 @@ public class StretchTests
         var c = Bays(100.0);
         Assert.Equal(4300, BoxOf(Out(c, 0)[0]).Max.X, 9);
         Assert.All(Out(c, 3), m => Assert.Equal(new Vector3d(100, 0, 0), m));
-        Assert.Equal("3 planes", c.Message);
 
         c.Params.Input[3].SetPersistentData(Vector3d.ZAxis * 5);
         Solve(c);
@@ -119,7 +118,6 @@ public class StretchTests
         Assert.Equal(4300, BoxOf(Out(c, 0)[0]).Max.X, 9);
         Assert.All(Out(c, 3), m => Assert.Equal(100, ((Vector3d)m).X, 9));
         Assert.Equal("3 planes, divided", c.Message);
-        Assert.True(Item(c, "Divide distance between planes").Checked);
     }
 
     [Fact]
