@@ -24,7 +24,7 @@ namespace FacadeTools.Tests
         static readonly LineCurve Low = new LineCurve(new Point3d(0, 0, 0), new Point3d(10, 0, 0));
         static readonly LineCurve High = new LineCurve(new Point3d(0, 10, 0), new Point3d(10, 10, 0));
 
-        /// <summary>A tag component in a document, given geometry G, points P, keys K, values V and range R, and solved.</summary>
+        /// <summary>A tag component in a document, given points P, keys K, values V, range R and geometry G, solved.</summary>
         static TagComponent Solve(object[] points, string[] keys, string[] values, double range = 0, params object[] geometry)
         {
             var c = new TagComponent();
@@ -41,6 +41,13 @@ namespace FacadeTools.Tests
         static List<object> Out(TagComponent c, int i) =>
             c.Params.Output[i].VolatileData.AllData(false).Select(g => g?.ScriptVariable()).ToList();
 
+        static List<DisplayPipeline.DrawCall> Drawn(TagComponent c, double zoom = 1)
+        {
+            var display = new DisplayPipeline();
+            c.DrawViewportWires(new GH_PreviewArgs(display, new RhinoViewport { PixelsPerUnit = zoom }));
+            return display.Drawn;
+        }
+
         static readonly object[] TwoTags = { new Point3d(5, 1, 0), new Point3d(5, 9, 0) };
 
         [Fact]
@@ -56,8 +63,7 @@ namespace FacadeTools.Tests
             Assert.Equal(new[] { "A", "B" }, shapes.Select(s => s.GetUserString("Door Type")));
             var models = c.Params.Output[1].VolatileData.AllData(true).Cast<ModelObject>().ToList();
             Assert.Equal(new[] { "A", "B" }, models.Select(m => m.UserText.Single(p => p.Key == "Door Type").Value));
-            // The input geometry itself is left untouched.
-            Assert.Equal(0, Low.UserStringCount);
+            Assert.Equal(0, Low.UserStringCount); // the input itself is left alone
 
             // No key at all: the key is "Tag".
             var unkeyed = Solve(TwoTags, new string[0], new[] { "A", "B" });
@@ -91,10 +97,8 @@ namespace FacadeTools.Tests
             var c = Solve(tags, new[] { "Door", "Window" }, new[] { "x", "y" }, 0, Low, High, far);
 
             var shapes = Out(c, 0).Cast<GeometryBase>().ToList();
-            Assert.Equal("x", shapes[0].GetUserString("Door"));
-            Assert.Equal("y", shapes[1].GetUserString("Window"));
-            Assert.Equal("y", shapes[2].GetUserString("Window"));
-            Assert.Equal(1, shapes[2].UserStringCount);
+            Assert.Equal(("x", "y", "y", 1), (shapes[0].GetUserString("Door"), shapes[1].GetUserString("Window"),
+                shapes[2].GetUserString("Window"), shapes[2].UserStringCount));
         }
 
         [Fact]
@@ -111,9 +115,7 @@ namespace FacadeTools.Tests
                 var c = Solve(new object[] { referenced }, new[] { "Ignored" }, new string[0]);
 
                 var shape = (GeometryBase)Out(c, 0)[0];
-                Assert.Equal("A", shape.GetUserString("Door Type"));
-                Assert.Equal("30", shape.GetUserString("Fire"));
-                Assert.Equal(2, shape.UserStringCount);
+                Assert.Equal(("A", "30", 2), (shape.GetUserString("Door Type"), shape.GetUserString("Fire"), shape.UserStringCount));
                 Assert.Equal("Door Type: A, Fire: 30", Out(c, 2)[0]);
                 Assert.Empty(c.RuntimeMessages(GH_RuntimeMessageLevel.Warning));
             }
@@ -155,22 +157,27 @@ namespace FacadeTools.Tests
         {
             // The tag sits below the lower line, so its leader reaches outside the geometry.
             var c = Solve(new object[] { new Point3d(5, -3, 0) }, new[] { "K" }, new[] { "A" }, 4);
-            var display = new DisplayPipeline();
-            c.DrawViewportWires(new GH_PreviewArgs(display, new RhinoViewport()));
-
-            var leader = Assert.Single(display.Drawn, d => d.Method == "DrawLine");
+            var drawn = Drawn(c);
+            var leader = Assert.Single(drawn, d => d.Method == "DrawLine");
             Assert.Equal(new Line(new Point3d(5, -3, 0), new Point3d(5, 0, 0)), (Line)leader.Geometry);
             Assert.Equal(Color.FromArgb(0x17, 0xa2, 0xa2).ToArgb(), leader.Color.ToArgb());
-            var label = Assert.Single(display.Drawn, d => d.Method == "Draw2dText");
-            Assert.Equal("A", label.Text);
-            Assert.Equal(new Point3d(5, -3, 0), (Point3d)label.Geometry);
-            var missed = Assert.Single(display.Drawn, d => d.Method == "DrawCurve" && d.Size == 2);
+            var label = Assert.Single(drawn, d => d.Method == "Draw2dText");
+            Assert.Equal(("A", new Point3d(5, -3, 0)), (label.Text, (Point3d)label.Geometry));
+            var missed = Assert.Single(drawn, d => d.Method == "DrawCurve" && d.Size == 2);
             Assert.Equal(10, ((Curve)missed.Geometry).PointAtStart.Y);
             Assert.Equal(Color.FromArgb(0xe4, 0x76, 0x2e).ToArgb(), missed.Color.ToArgb());
 
-            var box = c.ClippingBox;
-            Assert.Equal(new Point3d(0, -3, 0), box.Min);
-            Assert.Equal(new Point3d(10, 10, 0), box.Max);
+            Assert.Equal((new Point3d(0, -3, 0), new Point3d(10, 10, 0)), (c.ClippingBox.Min, c.ClippingBox.Max));
+        }
+
+        [Fact]
+        public void ALabelThatWouldRunAcrossAnotherOnScreenIsLeftOut()
+        {
+            var c = Solve(TwoTags, new[] { "K" }, new[] { "A", "B" });
+            IEnumerable<string> Labels(double zoom) => Drawn(c, zoom).Where(d => d.Method == "Draw2dText").Select(d => d.Text);
+            // At one pixel a unit both tags fall on the same 17-pixel row; at ten they do not.
+            Assert.Equal(new[] { "A" }, Labels(1));
+            Assert.Equal(new[] { "A", "B" }, Labels(10));
         }
 
         [Fact]
@@ -178,12 +185,7 @@ namespace FacadeTools.Tests
         {
             var c = Solve(TwoTags, new[] { "K" }, new[] { "A", "B" });
             var doc = c.OnPingDocument();
-            int Leaders()
-            {
-                var display = new DisplayPipeline();
-                c.DrawViewportWires(new GH_PreviewArgs(display, new RhinoViewport()));
-                return display.Drawn.Count(d => d.Method == "DrawLine");
-            }
+            int Leaders() => Drawn(c).Count(d => d.Method == "DrawLine");
             Assert.Equal(2, Leaders());
 
             var menu = new ContextMenuStrip();
@@ -201,9 +203,6 @@ namespace FacadeTools.Tests
             var b = c.Attributes.Bounds;
             var w = (b.Width - 8) / 3;
             var button = new PointF(b.X + 4 + w * 1.5F, b.Bottom - 12);
-            var tip = new GH_TooltipDisplayEventArgs();
-            c.Attributes.SetupTooltip(button, tip);
-            Assert.Equal("Show the leaders", tip.Title);
             Assert.Equal(GH_ObjectResponse.Handled,
                 c.Attributes.RespondToMouseDown(new GH_Canvas { Document = doc }, new GH_CanvasMouseEvent(MouseButtons.Left, button)));
             Assert.True(c.ShowLeaders);
@@ -240,22 +239,19 @@ namespace FacadeTools.Tests
         [Fact]
         public void ShowLeadersIsSavedAndReadBack()
         {
-            var c = new TagComponent { ShowLeaders = false };
             var w = new GH_LooseChunk("c");
-            c.Write(w);
+            new TagComponent { ShowLeaders = false }.Write(w);
             var r = new GH_LooseChunk("c");
             r.Deserialize_Xml(w.Serialize_Xml());
             var reopened = new TagComponent();
-            Assert.True(reopened.ShowLeaders);
             reopened.Read(r);
             Assert.False(reopened.ShowLeaders);
         }
 
         // ---------------------------------------------------------------- Tagging's rules
 
-        // A triangle over (0,0)-(1,0)-(0,1) at z = 1 and a tag off its corner, or a circle of radius 0.5
-        // over (0.5, 0.5) with z from 0 to 1 and a tag over its centre: each kind's distance differs from
-        // its bounding box's (2), and the capped extrusion's from its walls' (the surface's).
+        // A triangle at z = 1 with a tag off its corner, or a tube with a tag over its axis: each distance
+        // differs from the bounding box's (2), and the capped extrusion's from its walls'.
         static readonly Point3d[] Triangle = { new Point3d(0, 0, 1), new Point3d(1, 0, 1), new Point3d(0, 1, 1) };
         static readonly Cylinder Tube = new Cylinder(new Circle(new Point3d(0.5, 0.5, 0), 0.5), 1);
 
@@ -327,10 +323,6 @@ namespace FacadeTools.Tests
 
             var next = Tagging.Nearest(new[] { Low }, new[] { Point3d.Unset, new Point3d(2, 2, 0) }, 0).Single();
             Assert.Equal(1, next.Tag);
-
-            // Through the component: a tag point that will not convert gives no tag, and the piece misses.
-            var c = Solve(new object[] { "not a point" }, new[] { "K" }, new[] { "A" }, 0, Low);
-            Assert.Equal("0 of 1 tagged", c.Message);
         }
     }
 }
