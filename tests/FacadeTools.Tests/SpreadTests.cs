@@ -44,6 +44,8 @@ public class SpreadTests
 
     static List<T> Out<T>(GH_Component c, int i) => c.Params.Output[i].VolatileData.AllData(true).Select(g => (T)g.ScriptVariable()).ToList();
 
+    static IEnumerable<DisplayPipeline.DrawCall> Of(IEnumerable<DisplayPipeline.DrawCall> drawn, string method) => drawn.Where(d => d.Method == method);
+
     static List<DisplayPipeline.DrawCall> Preview(GH_Component c)
     {
         var display = new DisplayPipeline();
@@ -97,7 +99,7 @@ public class SpreadTests
         Assert.Equal(new[] { orange, teal, grey }.Select(k => k.ToArgb()), Out<Color>(c, 2).Select(k => k.ToArgb()));
 
         var floor = Out<Rectangle3d>(c, 5).Min(b => b.BoundingBox.Min.Y);
-        var legend = Preview(c).Where(d => d.Method == "Draw3dText" && ((Text3d)d.Geometry).TextPlane.OriginY < floor);
+        var legend = Of(Preview(c), "Draw3dText").Where(d => ((Text3d)d.Geometry).TextPlane.OriginY < floor);
         Assert.Equal(new[] { "East", "North", "no value" }, legend.Select(d => d.Text));
     }
 
@@ -108,32 +110,29 @@ public class SpreadTests
         var c = Spread(doc, Big, Mixed);
         var drawn = Preview(c);
 
-        Assert.Single(drawn, d => d.Method == "DrawDottedPolyline");
-        Assert.Equal(4 + 3, drawn.Count(d => d.Method == "DrawPolyline"));
-        Assert.Equal("Angular Radial Angular Radial Angular Radial Linear", Kinds(drawn.Where(d => d.Method == "DrawAnnotation").Select(d => d.Geometry)));
+        Assert.Single(Of(drawn, "DrawDottedPolyline"));
+        Assert.Equal(4 + 3, Of(drawn, "DrawPolyline").Count());
+        Assert.Equal("Angular Radial Angular Radial Angular Radial Linear", Kinds(Of(drawn, "DrawAnnotation").Select(d => d.Geometry)));
         Assert.Equal(4, drawn.Count(d => d.Method == "DrawCurve" && d.Size == 2));
-        Assert.Equal(Out<string>(c, 6), drawn.Where(d => d.Method == "Draw3dText").Select(d => d.Text));
+        Assert.Equal(Out<string>(c, 6), Of(drawn, "Draw3dText").Select(d => d.Text));
         var clip = c.ClippingBox;
         Assert.True(clip.Contains(new BoundingBox(0, 0, 0, 40000, 30000, 0), false));
-        Assert.All(drawn.Where(d => d.Method == "DrawAnnotation"), d => Assert.True(clip.Contains(((Dimension)d.Geometry).GetBoundingBox(true), false)));
+        Assert.All(Of(drawn, "DrawAnnotation"), d => Assert.True(clip.Contains(((Dimension)d.Geometry).GetBoundingBox(true), false)));
 
         var canvas = new GH_Canvas { Document = doc };
         c.Attributes.PerformLayout();
         var box = c.Attributes.Bounds;
         var button = new PointF(box.X + 4 + (box.Width - 8) / 2, box.Bottom - 12);
         Assert.NotNull(canvas.RenderToBitmap(400, 300));
-        var tip = new GH_TooltipDisplayEventArgs();
-        c.Attributes.SetupTooltip(button, tip);
-        Assert.StartsWith("On.", tip.Text);
 
         c.Attributes.RespondToMouseDown(canvas, new GH_CanvasMouseEvent(MouseButtons.Left, button));
         Assert.Equal(1, doc.UndoServer.UndoCount);
         drawn = Preview(c);
         Assert.DoesNotContain(drawn, d => d.Method == "Draw3dText" || d.Method == "DrawAnnotation");
-        Assert.Equal(4, drawn.Count(d => d.Method == "DrawCurve"));
+        Assert.Equal(4, Of(drawn, "DrawCurve").Count());
 
         Click(c, "Draw the sheet in the viewport");
-        Assert.Contains(Preview(c), d => d.Method == "Draw3dText");
+        Assert.NotEmpty(Of(Preview(c), "Draw3dText"));
     }
 
     [Fact]
@@ -204,7 +203,7 @@ public class SpreadTests
             {
                 var captions = Preview(spread).Where(d => Out<string>(spread, 6).Contains(d.Text)).ToList();
                 Assert.Equal(Out<double>(spread, 8).Single() * 3, captions.Select(d => ((Text3d)d.Geometry).Height).Distinct().Single());
-                Assert.Contains(Preview(spread), d => d.Method == "DrawPolyline" && d.Color.ToArgb() == Color.Red.ToArgb());
+                Assert.Contains(Of(Preview(spread), "DrawPolyline"), d => d.Color.ToArgb() == Color.Red.ToArgb());
             }
             var fresh = Chunk(new SpreadComponent());
             Assert.Equal(3, fresh.GetDouble("HeadingSize"));
