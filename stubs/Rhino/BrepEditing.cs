@@ -2,11 +2,13 @@
 // Rhino3dm lacks, as C# 14 extension members. Only Rhino's kernel can do either in general; this
 // plain version handles the breps the jobs meet and returns false for the rest:
 // - TransformComponent moves the listed vertices (edges and faces listed move their vertices).
-//   An edge with one end moved must be straight and stays straight; a face whose vertices do not
-//   all move alike must be planar, and is rebuilt as a plane fitted through its moved edges (false
-//   when they no longer lie in one plane within the tolerance). Edges and faces whose vertices all
-//   move, or all stay, are transformed whole or kept. The brep is rebuilt in place with Rhino3dm's
-//   low-level builder, keeping its vertices, edges, faces and loops in their order.
+//   Edges and faces whose vertices all move, or all stay, are transformed whole or kept. An edge
+//   with one end moved must be straight and stays straight. A face whose vertices move apart must
+//   be either an untrimmed ruled face (two control points across, as extruded sides, box faces
+//   and cylinder walls are) whose two ends each move whole or stay, which takes the move into
+//   its control points, or planar, which is rebuilt as a plane through its moved edges (false
+//   when they no longer lie in one plane within the tolerance). The brep is rebuilt in place with
+//   Rhino3dm's low-level builder, keeping its vertices, edges, faces and loops in their order.
 // - SplitKinkyFaces looks for creases sharper than the angle on every face's surface (its G1
 //   discontinuities in u and v). With none it returns false. Untrimmed faces are cut at their
 //   creases into one face per piece, neighbouring edges split where the new vertices land on them,

@@ -111,6 +111,15 @@ namespace Rhino.Geometry
                 return true;
             }
 
+            if (curve is ArcCurve arcCurve)
+            {
+                // Rhino3dm's own arc projection, its angle mapped onto the curve's domain.
+                var arc = arcCurve.Arc;
+                var angle = arc.ClosestParameter(point);
+                t = domain.ParameterAt(Math.Max(0.0, Math.Min(1.0, arc.AngleDomain.NormalizedParameterAt(angle))));
+                return true;
+            }
+
             var breaks = CurveExtensions.Breaks(curve, domain);
             var samples = curve.Degree <= 1 ? 2 : Math.Max(8, 2 * curve.Degree + 2);
 
@@ -162,7 +171,7 @@ namespace Rhino.Geometry
                         var moved = Math.Abs(next - t);
                         t = next;
                         distance = nd;
-                        if (moved <= 1e-15 * Math.Max(1.0, Math.Abs(t))) return t;
+                        if (moved <= 1e-13 * (hi - lo)) return t;
                     }
                 }
                 if (!improved) break;

@@ -36,10 +36,7 @@ namespace Rhino.Geometry
             public double[] DivideByCount(int segmentCount, bool includeEnds)
             {
                 if (curve == null || !curve.IsValid || segmentCount < 1) return null;
-                long s0 = Measure.Stats.Speed, p0 = Measure.Stats.Spans;
                 var measure = Measure.Of(curve, curve.Domain);
-                Console.Error.WriteLine($"measure: speed {Measure.Stats.Speed - s0} spans {Measure.Stats.Spans - p0}"); s0 = Measure.Stats.Speed; p0 = Measure.Stats.Spans;
-                try {
                 if (!(measure.Total > RhinoMath.ZeroTolerance)) return null;
                 var result = new List<double>();
                 if (includeEnds) result.Add(curve.Domain.Min);
@@ -47,7 +44,6 @@ namespace Rhino.Geometry
                     result.Add(measure.ParameterAt(measure.Total * i / segmentCount));
                 if (includeEnds && !curve.IsClosed) result.Add(curve.Domain.Max);
                 return result.ToArray();
-                } finally { Console.Error.WriteLine($"divide {segmentCount}: speed {Measure.Stats.Speed - s0} spans {Measure.Stats.Spans - p0}"); }
             }
 
             /// <summary>The parameter at this length from the start; false when the length is outside the curve.</summary>
@@ -76,7 +72,7 @@ namespace Rhino.Geometry
 
             /// <summary>
             /// The curve's segments, each keeping its parameters: a polycurve's segments (nested ones
-            /// exploded too), a polyline's lines, and any other curve cut at its kinks, or a copy of itself.
+            /// exploded too), a polyline's lines, and any other curve as a copy of itself.
             /// </summary>
             public Curve[] DuplicateSegments()
             {
@@ -111,23 +107,10 @@ namespace Rhino.Geometry
                         });
                     }
                     return;
-                case LineCurve _:
-                case ArcCurve _:
-                    into.Add(curve.DuplicateCurve());
-                    return;
             }
 
-            var kinks = new List<double>();
-            var domain = curve.Domain;
-            var from = domain.Min;
-            while (curve.GetNextDiscontinuity(Continuity.G1_locus_continuous, from, domain.Max, out var t) && t > from && t < domain.Max)
-            {
-                kinks.Add(t);
-                from = t;
-            }
-            var pieces = kinks.Count > 0 ? curve.Split(kinks) : null;
-            if (pieces != null && pieces.Length > 0) into.AddRange(pieces);
-            else into.Add(curve.DuplicateCurve());
+            // Any other curve is one segment of itself.
+            into.Add(curve.DuplicateCurve());
         }
 
         /// <summary>The ends of the part and the span ends (knots, segment and vertex parameters) inside it, increasing.</summary>
@@ -150,7 +133,11 @@ namespace Rhino.Geometry
             return new Interval(min, Math.Max(min, max));
         }
 
-        /// <summary>Arc length over a part of a curve: the spans, their lengths, and the inverse.</summary>
+        /// <summary>
+        /// Arc length over a part of a curve: each span integrated adaptively, and the pieces the
+        /// integration settled on kept with their running lengths, so that a length can be turned
+        /// back into a parameter by a few Newton steps inside one small piece.
+        /// </summary>
         private sealed class Measure
         {
             // Gauss-Legendre, 7 points on [-1, 1]: exact for polynomials up to degree 13.
@@ -158,98 +145,99 @@ namespace Rhino.Geometry
             private static readonly double[] Weights = { 0.4179591836734694, 0.3818300505051189, 0.3818300505051189, 0.2797053914892766, 0.2797053914892766, 0.1294849661688697, 0.1294849661688697 };
 
             private readonly Curve _curve;
-            private readonly double[] _breaks;   // span ends within the part, increasing
-            private readonly double[] _running;  // length from the part's start to each break
+            private readonly List<double> _starts = new List<double>();   // piece starts, increasing
+            private readonly List<double> _running = new List<double>();  // length up to each piece start
+            private double _end;
 
-            private Measure(Curve curve, double[] breaks, double[] running)
-            {
-                _curve = curve;
-                _breaks = breaks;
-                _running = running;
-            }
+            private Measure(Curve curve) => _curve = curve;
 
-            public double Total => _running[_running.Length - 1];
+            public double Total { get; private set; }
 
             public static Measure Of(Curve curve, Interval part)
             {
+                var measure = new Measure(curve) { _end = part.Max };
                 var breaks = Breaks(curve, part);
-                var running = new double[breaks.Count];
                 for (var i = 1; i < breaks.Count; i++)
-                    running[i] = running[i - 1] + Span(curve, breaks[i - 1], breaks[i]);
-                return new Measure(curve, breaks.ToArray(), running);
+                {
+                    double a = breaks[i - 1], b = breaks[i];
+                    if (b <= a) continue;
+                    if (curve is LineCurve || curve is ArcCurve)
+                        measure.Piece(a, Exact(curve, a, b));
+                    else
+                    {
+                        var whole = Rule(curve, a, b);
+                        measure.Adapt(a, b, whole, 1e-11 * Math.Max(whole, 1e-300), 0);
+                    }
+                }
+                return measure;
             }
 
-            // The last answer, so that increasing lengths carry on from it rather than from the span start.
-            private double _lastT = double.NaN, _lastLength;
+            /// <summary>Lines and arcs run at constant speed.</summary>
+            private static double Exact(Curve curve, double a, double b)
+                => (curve is LineCurve line ? line.Line.Length : ((ArcCurve)curve).Arc.Length) * (b - a) / curve.Domain.Length;
+
+            private void Piece(double start, double length)
+            {
+                _starts.Add(start);
+                _running.Add(Total);
+                Total += length;
+            }
+
+            private void Adapt(double a, double b, double whole, double tolerance, int depth)
+            {
+                var mid = 0.5 * (a + b);
+                double left = Rule(_curve, a, mid), right = Rule(_curve, mid, b);
+                if (depth >= 30 || Math.Abs(left + right - whole) <= tolerance)
+                {
+                    Piece(a, left);
+                    Piece(mid, right);
+                    return;
+                }
+                Adapt(a, mid, left, 0.5 * tolerance, depth + 1);
+                Adapt(mid, b, right, 0.5 * tolerance, depth + 1);
+            }
 
             /// <summary>The parameter at this length from the part's start (0 &lt;= length &lt;= Total).</summary>
             public double ParameterAt(double length)
             {
-                if (length <= 0.0) return _breaks[0];
-                if (length >= Total) return _breaks[_breaks.Length - 1];
-                var i = 1;
-                while (i < _running.Length - 1 && _running[i] < length) i++;
-                double lo = _breaks[i - 1], hi = _breaks[i], t0 = lo, s0 = _running[i - 1];
-                if (_running[i] - s0 <= 0.0) return lo;
-                if (_lastT > lo && _lastT < hi && _lastLength <= length) { t0 = _lastT; s0 = _lastLength; }
+                if (_starts.Count == 0) return _end;
+                if (length <= 0.0) return _starts[0];
+                if (length >= Total) return _end;
+                var i = _running.BinarySearch(length);
+                if (i < 0) i = ~i - 1;
+                double lo = _starts[i], hi = i + 1 < _starts.Count ? _starts[i + 1] : _end;
+                double start = lo, before = _running[i], size = (i + 1 < _running.Count ? _running[i + 1] : Total) - before;
+                if (size <= 0.0) return lo;
+                if (_curve is LineCurve || _curve is ArcCurve) return lo + (hi - lo) * (length - before) / size;
 
-                // Newton on s(t) - length, where s' = |C'|, inside a shrinking bracket, each step
-                // integrating only from the previous guess.
-                var t = t0 + (hi - t0) * (length - s0) / (_running[i] - s0);
-                var s = s0 + Span(_curve, t0, t);
-                for (var k = 0; k < 60; k++)
+                // Newton on s(t) - length inside the piece, where s' = |C'|, kept in a shrinking bracket.
+                var t = lo + (hi - lo) * (length - before) / size;
+                for (var k = 0; k < 50; k++)
                 {
-                    var error = s - length;
-                    if (Math.Abs(error) <= 1e-12 * Math.Max(1.0, Total)) break;
+                    var error = before + Rule(_curve, start, t) - length;
+                    if (Math.Abs(error) <= 1e-10 * Math.Max(1.0, Total)) break;
                     if (error > 0) hi = t; else lo = t;
                     var speed = Speed(_curve, t);
                     var next = speed > 0 ? t - error / speed : double.NaN;
-                    if (!(next > lo && next < hi)) next = 0.5 * (lo + hi);
-                    s += next >= t ? Span(_curve, t, next) : -Span(_curve, next, t);
-                    t = next;
+                    t = next > lo && next < hi ? next : 0.5 * (lo + hi);
                     if (hi - lo <= 1e-15 * Math.Max(1.0, Math.Abs(t))) break;
                 }
-                _lastT = t;
-                _lastLength = s;
-                Stats.Iter += 1;
                 return t;
             }
 
-            internal static class Stats { public static long Iter, Speed, Spans; }
             private static double Speed(Curve curve, double t)
             {
-                Stats.Speed++;
                 var d = curve.DerivativeAt(t, 1);
                 return d != null && d.Length > 1 ? d[1].Length : 0.0;
             }
 
-            /// <summary>The length from a to b within one span.</summary>
-            private static double Span(Curve curve, double a, double b)
-            {
-                if (b <= a) return 0.0;
-                if (curve is LineCurve line)
-                    return line.Line.Length * (b - a) / curve.Domain.Length;
-                if (curve is ArcCurve arc)
-                    return arc.Arc.Length * (b - a) / curve.Domain.Length;
-                Stats.Spans++; var whole = Rule(curve, a, b);
-                return Adapt(curve, a, b, whole, 1e-11 * Math.Max(whole, 1e-300), 0);
-            }
-
             private static double Rule(Curve curve, double a, double b)
             {
+                if (b <= a) return 0.0;
                 double half = 0.5 * (b - a), mid = 0.5 * (a + b), sum = 0.0;
                 for (var i = 0; i < Nodes.Length; i++)
                     sum += Weights[i] * Speed(curve, mid + half * Nodes[i]);
                 return sum * half;
-            }
-
-            private static double Adapt(Curve curve, double a, double b, double whole, double tolerance, int depth)
-            {
-                var mid = 0.5 * (a + b);
-                double left = Rule(curve, a, mid), right = Rule(curve, mid, b);
-                if (depth >= 30 || Math.Abs(left + right - whole) <= tolerance)
-                    return left + right;
-                return Adapt(curve, a, mid, left, 0.5 * tolerance, depth + 1) + Adapt(curve, mid, b, right, 0.5 * tolerance, depth + 1);
             }
         }
     }

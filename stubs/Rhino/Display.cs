@@ -61,7 +61,7 @@ namespace Rhino.Display
             public Color Color { get; }
             /// <summary>Thickness, point radius or text height, where the call has one.</summary>
             public int Size { get; }
-            /// <summary>The text, for the text calls.</summary>
+            /// <summary>The text of the text calls; the point style of DrawPoint; the pattern of DrawPatternedPolyline.</summary>
             public string Text { get; }
 
             public override string ToString() => $"{Method} {Geometry} {Color.Name}{(Text == null ? "" : " \"" + Text + "\"")}";

@@ -1,6 +1,6 @@
 // Stand-in for RhinoCommon's document tables (Rhino.DocObjects.Tables): the object table keeps
 // what is added to a RhinoDoc (a duplicate of the geometry with a copy of the attributes, under a
-// new id) and lists it; the layer table holds a "Default" layer and whatever a host adds; the
+// new id, or under the attributes' ObjectId when that is set and free, as Rhino does) and lists it; the layer table holds a "Default" layer and whatever a host adds; the
 // dimension style table holds the current style, which has an id so that duplicates of it can
 // be set as overrides.
 using System;

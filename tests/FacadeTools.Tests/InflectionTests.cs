@@ -64,8 +64,7 @@ namespace FacadeTools.Tests
             c.Params.Input[1].SetPersistentData(10);
             doc.NewSolution(true);
 
-            Assert.All(c.RuntimeMessages(GH_RuntimeMessageLevel.Remark), m => Assert.Contains("24 have been used", m));
-            Assert.Equal(5, c.RuntimeMessages(GH_RuntimeMessageLevel.Remark).Count);
+            Assert.Contains("24 have been used", Assert.Single(c.RuntimeMessages(GH_RuntimeMessageLevel.Remark)));
             Assert.Equal(new object[] { true, false, false, false, false }, c.Params.Output[0].VolatileData.AllData(true).Select(g => g.ScriptVariable()));
             var point = (Point3d)Out(c, 1, 0, 0).Single();
             Assert.True(point.DistanceTo(new Point3d(1.5, 0, 0)) < 1e-9, point.ToString());
