@@ -159,7 +159,7 @@ namespace Grasshopper.Kernel
             for (int i = 0; i < count; i++)
             {
                 var item = data.FindChunk("Item" + i);
-                var goo = (T)Activator.CreateInstance(Type.GetType(item.GetString("Type"), true));
+                var goo = (T)Activator.CreateInstance(Type.GetType(item.GetString("Type"), true), nonPublic: true);
                 if (!goo.Read(item)) continue;
                 var path = new GH_Path(Array.ConvertAll(item.GetString("Path").Split(';'), int.Parse));
                 PersistentData.Append(goo, path);

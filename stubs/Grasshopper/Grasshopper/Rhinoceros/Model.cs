@@ -86,8 +86,11 @@ namespace Grasshopper.Rhinoceros.Model
 
     public sealed class ModelObject : IGH_GeometricGoo
     {
-        readonly GeometryBase _geometry;
-        readonly ObjectAttributes _attributes;
+        GeometryBase _geometry;
+        ObjectAttributes _attributes;
+
+        /// <summary>An empty model object in the active document, for reading one back from a file.</summary>
+        ModelObject() : this(RhinoDoc.ActiveDoc, null, null) { }
 
         public ModelObject(RhinoDoc document, ObjectAttributes objectAttributes, GeometryBase geometry)
         {
@@ -150,11 +153,20 @@ namespace Grasshopper.Rhinoceros.Model
 
         public bool Write(GH_IWriter writer)
         {
-            writer.SetString("Geometry", _geometry?.ToJSON(new Rhino.FileIO.SerializationOptions()) ?? string.Empty);
+            var options = new Rhino.FileIO.SerializationOptions();
+            writer.SetString("Geometry", _geometry?.ToJSON(options) ?? string.Empty);
+            writer.SetString("Attributes", _attributes.ToJSON(options));
             return true;
         }
 
-        public bool Read(GH_IReader reader) => false;
+        public bool Read(GH_IReader reader)
+        {
+            string geometry = null, attributes = null;
+            if (!reader.TryGetString("Geometry", ref geometry) || !reader.TryGetString("Attributes", ref attributes)) return false;
+            _geometry = string.IsNullOrEmpty(geometry) ? null : Rhino.Runtime.CommonObject.FromJSON(geometry) as GeometryBase;
+            _attributes = Rhino.Runtime.CommonObject.FromJSON(attributes) as ObjectAttributes ?? new ObjectAttributes();
+            return true;
+        }
 
         public override string ToString() => $"Model {_geometry?.GetType().Name ?? "Null"}";
     }
