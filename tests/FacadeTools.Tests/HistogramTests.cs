@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using Timer = System.Windows.Forms.Timer;
 using FacadeTools.Components;
 using FacadeTools.Core;
-using GH_IO.Serialization;
 using Grasshopper;
 using Grasshopper.GUI;
 using Grasshopper.GUI.Canvas;
@@ -38,12 +37,7 @@ namespace FacadeTools.Tests
 
         static double One(HistogramComponent c, int i) => (double)Out(c, i).Single();
 
-        static ToolStripMenuItem Item(HistogramComponent c, string text)
-        {
-            var menu = new ContextMenuStrip();
-            c.AppendMenuItems(menu);
-            return menu.Items.OfType<ToolStripMenuItem>().First(i => i.Text == text);
-        }
+        static ToolStripMenuItem Item(HistogramComponent c, string text) => Drive.MenuItem(c, text);
 
         static IEnumerable<Control> All(Control root) =>
             root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
@@ -255,12 +249,7 @@ namespace FacadeTools.Tests
             Item(c, "Show bar counts").PerformClick();
             Item(c, "Vertical axis as percentage").PerformClick();
 
-            var w = new GH_LooseChunk("c");
-            c.Write(w);
-            var r = new GH_LooseChunk("c");
-            r.Deserialize_Xml(w.Serialize_Xml());
-            var c2 = new HistogramComponent();
-            c2.Read(r);
+            var c2 = Drive.Reopen(c, new HistogramComponent());
 
             Assert.Equal(new Size(420, 260), c2.ChartSize);
             Assert.False(c2.Options.ShowCounts);

@@ -45,12 +45,7 @@ namespace FacadeTools.Tests
             c.Params.Output[index].VolatileData.get_Branch(new GH_Path(path)).Cast<object>()
                 .Select(g => ((Grasshopper.Kernel.Types.IGH_Goo)g).ScriptVariable()).ToList();
 
-        static List<DisplayPipeline.DrawCall> Draw(GH_Component c)
-        {
-            var display = new DisplayPipeline();
-            c.DrawViewportWires(new GH_PreviewArgs(display, new RhinoViewport()));
-            return display.Drawn;
-        }
+        static List<DisplayPipeline.DrawCall> Draw(GH_Component c) => Drive.Preview(c);
 
         static bool Comb(List<DisplayPipeline.DrawCall> drawn) =>
             drawn.Any(d => d.Method == "DrawLine" || d.Method == "DrawPolyline" || d.Text == "RoundActivePoint");
@@ -126,9 +121,7 @@ namespace FacadeTools.Tests
         public void MenuItemAndButtonEachFlipTheGraphWithAnUndoRecord()
         {
             var (doc, c) = Solved(Bezier());
-            var menu = new ContextMenuStrip();
-            c.AppendMenuItems(menu);
-            var item = menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Show the curvature graph");
+            var item = Drive.MenuItem(c, "Show the curvature graph");
             Assert.True(item.Checked);
             item.PerformClick();
             Assert.False(c.ShowGraph);
@@ -164,12 +157,7 @@ namespace FacadeTools.Tests
         public void ShowGraphIsSavedAndAFileWithoutItKeepsTheGraphOn()
         {
             var c = new InflectionComponent { ShowGraph = false };
-            var w = new GH_LooseChunk("c");
-            c.Write(w);
-            var r = new GH_LooseChunk("c");
-            r.Deserialize_Xml(w.Serialize_Xml());
-            var reopened = new InflectionComponent { ShowGraph = true };
-            reopened.Read(r);
+            var reopened = Drive.Reopen(c, new InflectionComponent { ShowGraph = true });
             Assert.False(reopened.ShowGraph);
 
             reopened.Read(new GH_LooseChunk("c"));

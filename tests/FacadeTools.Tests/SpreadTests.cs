@@ -46,19 +46,9 @@ public class SpreadTests
 
     static IEnumerable<DisplayPipeline.DrawCall> Of(IEnumerable<DisplayPipeline.DrawCall> drawn, string method) => drawn.Where(d => d.Method == method);
 
-    static List<DisplayPipeline.DrawCall> Preview(GH_Component c)
-    {
-        var display = new DisplayPipeline();
-        c.DrawViewportWires(new GH_PreviewArgs(display, new RhinoViewport()));
-        return display.Drawn;
-    }
+    static List<DisplayPipeline.DrawCall> Preview(GH_Component c) => Drive.Preview(c);
 
-    static void Click(GH_Component c, string text)
-    {
-        var menu = new ContextMenuStrip();
-        c.AppendMenuItems(menu);
-        menu.Items.OfType<ToolStripMenuItem>().First(i => i.Text == text).PerformClick();
-    }
+    static void Click(GH_Component c, string text) => Drive.MenuItem(c, text).PerformClick();
 
     [Fact]
     public void SolveSetsLengthBandsOutOnThePageAndRunsOnToAnother()
@@ -246,15 +236,10 @@ public class SpreadTests
         Click(c, "Draw the sheet in the viewport");
         c.Apply(new SpreadSettings { Face = "Courier", HeadingSize = 2.5, PadLeft = 0, Grid = Color.Blue }, false, false);
 
-        var reader = new GH_LooseChunk("c");
-        reader.Deserialize_Xml(Saved(c));
-        var opened = new SpreadComponent();
-        opened.Read(reader);
+        var opened = Drive.Reopen(c, new SpreadComponent());
 
         Assert.Equal(Saved(c), Saved(opened));
-        var menu = new ContextMenuStrip();
-        opened.AppendMenuItems(menu);
-        Assert.Equal(new[] { false, true }, new[] { "Draw the sheet in the viewport", "Flattest first" }.Select(t => menu.Items.OfType<ToolStripMenuItem>().First(i => i.Text == t).Checked));
+        Assert.Equal(new[] { false, true }, new[] { "Draw the sheet in the viewport", "Flattest first" }.Select(t => Drive.MenuItem(opened, t).Checked));
         Assert.Equal((2.5, "Courier"), (Chunk(opened).GetDouble("HeadingSize"), Chunk(opened).GetString("Face")));
     }
 

@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Windows.Forms;
 using FacadeTools.Components;
 using FacadeTools.Core;
-using GH_IO.Serialization;
 using Grasshopper.GUI;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
@@ -51,9 +50,7 @@ public class StretchTests
 
     static ToolStripMenuItem Item(StretchComponent c, string text, string sub = null)
     {
-        var menu = new ContextMenuStrip();
-        c.AppendMenuItems(menu);
-        var item = menu.Items.OfType<ToolStripMenuItem>().First(i => i.Text == text);
+        var item = Drive.MenuItem(c, text);
         return sub == null ? item : item.DropDownItems.OfType<ToolStripMenuItem>().First(i => i.Text == sub);
     }
 
@@ -166,21 +163,18 @@ public class StretchTests
     public void ShowThePlanesDrawsSheetsArrowsAndTheDimension()
     {
         var c = Bays(100.0);
-        var display = new DisplayPipeline();
-        c.DrawViewportWires(new GH_PreviewArgs(display, new RhinoViewport()));
-        Assert.Equal(3, display.Drawn.Count(d => d.Method == "DrawPatternedPolyline"));
-        Assert.Equal(3, display.Drawn.Count(d => d.Method == "DrawArrow"));
-        Assert.Equal(new[] { "100", "100", "100", "4300" }, display.Drawn.Where(d => d.Method == "Draw2dText").Select(d => d.Text));
-        var dimension = (Line)display.Drawn.Single(d => d.Method == "DrawLine").Geometry;
+        var drawn = Drive.Preview(c);
+        Assert.Equal(3, drawn.Count(d => d.Method == "DrawPatternedPolyline"));
+        Assert.Equal(3, drawn.Count(d => d.Method == "DrawArrow"));
+        Assert.Equal(new[] { "100", "100", "100", "4300" }, drawn.Where(d => d.Method == "Draw2dText").Select(d => d.Text));
+        var dimension = (Line)drawn.Single(d => d.Method == "DrawLine").Geometry;
         Assert.Equal(4300, dimension.Length, 9);
         var clip = c.ClippingBox;
         Assert.True(clip.Contains(new Point3d(1000, -80, -80)) && clip.Contains(new Point3d(4300, 1000, 1000)));
 
         Press(c, "_show");
         Assert.False(c.ShowPlanes);
-        display = new DisplayPipeline();
-        c.DrawViewportWires(new GH_PreviewArgs(display, new RhinoViewport()));
-        Assert.DoesNotContain(display.Drawn, d => d.Method != "DrawBrepWires");
+        Assert.DoesNotContain(Drive.Preview(c), d => d.Method != "DrawBrepWires");
         Assert.Equal(new BoundingBox(0, 0, 0, 4300, 1000, 1000), c.ClippingBox);
     }
 
@@ -211,13 +205,9 @@ public class StretchTests
         Click(c, "Show the planes");
         c.Params.Input[2].SetPersistentData(1500.0);
 
-        var w = new GH_LooseChunk("c");
-        var r = new GH_LooseChunk("c");
-        c.Write(w);
-        r.Deserialize_Xml(w.Serialize_Xml());
         var back = new StretchComponent();
         new GH_Document().AddObject(back, false);
-        back.Read(r);
+        Drive.Reopen(c, back);
         Solve(back);
 
         Assert.True(back.AutomaticPlanes && back.StretchToLength && !back.ShowPlanes);

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using FacadeTools.Components;
 using FacadeTools.Core;
-using GH_IO.Serialization;
 using Grasshopper.GUI;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
@@ -41,12 +40,8 @@ namespace FacadeTools.Tests
         static List<object> Out(TagComponent c, int i) =>
             c.Params.Output[i].VolatileData.AllData(false).Select(g => g?.ScriptVariable()).ToList();
 
-        static List<DisplayPipeline.DrawCall> Drawn(TagComponent c, double zoom = 1)
-        {
-            var display = new DisplayPipeline();
-            c.DrawViewportWires(new GH_PreviewArgs(display, new RhinoViewport { PixelsPerUnit = zoom }));
-            return display.Drawn;
-        }
+        static List<DisplayPipeline.DrawCall> Drawn(TagComponent c, double zoom = 1) =>
+            Drive.Preview(c, new RhinoViewport { PixelsPerUnit = zoom });
 
         static readonly object[] TwoTags = { new Point3d(5, 1, 0), new Point3d(5, 9, 0) };
 
@@ -188,9 +183,7 @@ namespace FacadeTools.Tests
             int Leaders() => Drawn(c).Count(d => d.Method == "DrawLine");
             Assert.Equal(2, Leaders());
 
-            var menu = new ContextMenuStrip();
-            c.AppendMenuItems(menu);
-            var item = menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Show the leaders");
+            var item = Drive.MenuItem(c, "Show the leaders");
             Assert.True(item.Checked);
             var solutions = doc.SolutionCount;
             item.PerformClick();
@@ -239,12 +232,7 @@ namespace FacadeTools.Tests
         [Fact]
         public void ShowLeadersIsSavedAndReadBack()
         {
-            var w = new GH_LooseChunk("c");
-            new TagComponent { ShowLeaders = false }.Write(w);
-            var r = new GH_LooseChunk("c");
-            r.Deserialize_Xml(w.Serialize_Xml());
-            var reopened = new TagComponent();
-            reopened.Read(r);
+            var reopened = Drive.Reopen(new TagComponent { ShowLeaders = false }, new TagComponent());
             Assert.False(reopened.ShowLeaders);
         }
 

@@ -48,19 +48,10 @@ namespace FacadeTools.Tests
         static List<object> Out(UnifyDirectionComponent c, int output, params int[] path) =>
             c.Params.Output[output].VolatileData.get_Branch(new GH_Path(path)).Cast<IGH_Goo>().Select(g => g?.ScriptVariable()).ToList();
 
-        static List<DisplayPipeline.DrawCall> Arrows(UnifyDirectionComponent c)
-        {
-            var display = new DisplayPipeline();
-            c.DrawViewportWires(new GH_PreviewArgs(display, new RhinoViewport()));
-            return display.Drawn.Where(d => d.Method == "DrawArrow").ToList();
-        }
+        static List<DisplayPipeline.DrawCall> Arrows(UnifyDirectionComponent c) =>
+            Drive.Preview(c).Where(d => d.Method == "DrawArrow").ToList();
 
-        static void Click(UnifyDirectionComponent c, string text)
-        {
-            var menu = new ContextMenuStrip();
-            c.AppendMenuItems(menu);
-            menu.Items.OfType<ToolStripMenuItem>().First(i => i.Text == text).PerformClick();
-        }
+        static void Click(UnifyDirectionComponent c, string text) => Drive.MenuItem(c, text).PerformClick();
 
         [Fact]
         public void AlongTurnsTheCurvesThatRunAgainstTheGuide()
@@ -218,12 +209,7 @@ namespace FacadeTools.Tests
         public void RuleAndArrowsAreSavedAndReadBack()
         {
             var c = new UnifyDirectionComponent { ShowDirections = false, Matching = Rule.Around };
-            var w = new GH_LooseChunk("c");
-            c.Write(w);
-            var r = new GH_LooseChunk("c");
-            r.Deserialize_Xml(w.Serialize_Xml());
-            var c2 = new UnifyDirectionComponent();
-            c2.Read(r);
+            var c2 = Drive.Reopen(c, new UnifyDirectionComponent());
             Assert.False(c2.ShowDirections);
             Assert.Equal(Rule.Around, c2.Matching);
         }
