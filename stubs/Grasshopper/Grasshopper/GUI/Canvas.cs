@@ -95,7 +95,6 @@ namespace Grasshopper.Kernel
         RectangleF Bounds { get; set; }
         PointF Pivot { get; set; }
         bool Selected { get; set; }
-        IGH_DocumentObject DocObject { get; }
         void ExpireLayout();
         void PerformLayout();
         void RenderToCanvas(GH_Canvas canvas, GH_CanvasChannel channel);
@@ -117,7 +116,6 @@ namespace Grasshopper.Kernel.Attributes
         public GH_ComponentAttributes(IGH_Component component) { Owner = component; }
 
         public IGH_Component Owner { get; }
-        public IGH_DocumentObject DocObject => Owner;
         public RectangleF Bounds { get; set; }
         public PointF Pivot { get; set; }
         public bool Selected { get; set; }

@@ -35,7 +35,6 @@ namespace Grasshopper.Kernel
         public GH_ComponentParamServer Params { get; }
         public string Message { get; set; }
         public bool Locked { get; set; }
-        public bool Hidden { get; set; }
 
         protected abstract void RegisterInputParams(GH_InputParamManager pManager);
         protected abstract void RegisterOutputParams(GH_OutputParamManager pManager);
@@ -56,7 +55,6 @@ namespace Grasshopper.Kernel
             _messages.Where(m => m.Level == level).Select(m => m.Text).ToList();
         public GH_RuntimeMessageLevel RuntimeMessageLevel =>
             _messages.Count == 0 ? GH_RuntimeMessageLevel.Blank : _messages.Max(m => m.Level);
-        public void ClearRuntimeMessages() => _messages.Clear();
 
         public static double DocumentTolerance() => RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001;
 
@@ -75,7 +73,7 @@ namespace Grasshopper.Kernel
         public void ComputeData()
         {
             Expired = false;
-            ClearRuntimeMessages();
+            _messages.Clear();
             foreach (var output in Params.Output) output.ClearData();
             foreach (var input in Params.Input) input.CollectData();
 
@@ -91,15 +89,15 @@ namespace Grasshopper.Kernel
             BeforeSolveInstance();
             var access = new GH_DataAccess(this);
             var shaped = Params.Input.Where(p => p.Access != GH_ParamAccess.tree).ToList();
-            int branches = Math.Max(1, shaped.Select(p => p.VolatileData.PathCount).DefaultIfEmpty(1).Max());
+            var items = shaped.Where(p => p.Access == GH_ParamAccess.item).ToList();
             var lead = shaped.OrderByDescending(p => p.VolatileData.PathCount).FirstOrDefault();
+            int branches = Math.Max(1, lead?.VolatileData.PathCount ?? 1);
             for (int b = 0; b < branches; b++)
             {
                 var path = lead != null && lead.VolatileData.PathCount > 0
                     ? lead.VolatileData.Paths[Math.Min(b, lead.VolatileData.PathCount - 1)]
                     : new GH_Path(0);
-                var items = shaped.Where(p => p.Access == GH_ParamAccess.item).ToList();
-                int count = items.Count == 0 ? 1 : Math.Max(1, items.Max(p => Branch(p, b).Count));
+                int count = Math.Max(1, items.Select(p => Branch(p, b).Count).DefaultIfEmpty(0).Max());
                 for (int k = 0; k < count; k++)
                 {
                     access.Begin(b, k, path, count > 1 ? path.AppendElement(k) : path);
@@ -146,7 +144,7 @@ namespace Grasshopper.Kernel
 
         public virtual void DrawViewportWires(IGH_PreviewArgs args)
         {
-            if (args == null || Hidden) return;
+            if (args == null) return;
             var colour = Attributes.Selected ? args.WireColour_Selected : args.WireColour;
             foreach (var geometry in OutputGeometry())
                 switch (geometry)
@@ -233,7 +231,6 @@ namespace Grasshopper.Kernel
     /// <summary>What a solve reads its inputs from and writes its outputs to, one iteration at a time.</summary>
     public interface IGH_DataAccess
     {
-        int Iteration { get; }
         bool GetData<T>(int index, ref T destination);
         bool GetDataList<T>(int index, List<T> list);
         bool GetDataTree<T>(int index, out GH_Structure<T> tree) where T : IGH_Goo;
@@ -248,9 +245,7 @@ namespace Grasshopper.Kernel
         int _branch, _item;
         GH_Path _itemPath, _listPath;
 
-        public GH_DataAccess(GH_Component owner) { _owner = owner; Iteration = -1; }
-
-        public int Iteration { get; private set; }
+        public GH_DataAccess(GH_Component owner) { _owner = owner; }
 
         internal void Begin(int branch, int item, GH_Path itemPath, GH_Path listPath)
         {
@@ -258,7 +253,6 @@ namespace Grasshopper.Kernel
             _item = item;
             _itemPath = itemPath;
             _listPath = listPath;
-            Iteration++;
         }
 
         IGH_Param Input(int index) => _owner.Params.Input[index];

@@ -116,7 +116,6 @@ namespace Grasshopper.Kernel.Undo
         readonly List<GH_UndoRecord> _records = new List<GH_UndoRecord>();
 
         public int UndoCount => _records.Count;
-        public IList<string> UndoNames => _records.Select(r => r.Name).Reverse().ToList();
 
         public void PushUndoRecord(GH_UndoRecord record)
         {

@@ -15,7 +15,6 @@ namespace Grasshopper.Kernel
     public interface IGH_DocumentObject
     {
         Guid ComponentGuid { get; }
-        Guid InstanceGuid { get; }
         string Name { get; }
         string NickName { get; set; }
         string Description { get; }
@@ -53,7 +52,6 @@ namespace Grasshopper.Kernel
         }
 
         public abstract Guid ComponentGuid { get; }
-        public Guid InstanceGuid { get; } = Guid.NewGuid();
         public string Name { get; }
         public string NickName { get; set; }
         public string Description { get; }
@@ -61,7 +59,6 @@ namespace Grasshopper.Kernel
         public string SubCategory { get; }
         public virtual GH_Exposure Exposure => GH_Exposure.primary;
         protected virtual Bitmap Icon => null;
-        public Bitmap Icon_24x24 => Icon;
 
         /// <summary>The document that holds this object, set when it is added.</summary>
         internal GH_Document Document { get; set; }

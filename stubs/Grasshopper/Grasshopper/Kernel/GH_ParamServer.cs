@@ -27,30 +27,19 @@ namespace Grasshopper.Kernel
         public List<IGH_Param> Input { get; } = new List<IGH_Param>();
         public List<IGH_Param> Output { get; } = new List<IGH_Param>();
 
-        void Own(IGH_Param param)
+        /// <summary>Puts the parameter on one side at the index (clamped), owned by this component.</summary>
+        bool Register(List<IGH_Param> side, IGH_Param param, int index)
         {
-            if (param is not null) param.GetType().GetProperty(nameof(IGH_Param.Owner)).SetValue(param, _owner);
-        }
-
-        public bool RegisterInputParam(IGH_Param new_param) => RegisterInputParam(new_param, Input.Count);
-
-        public bool RegisterInputParam(IGH_Param new_param, int index)
-        {
-            if (new_param == null || Input.Contains(new_param)) return false;
-            Own(new_param);
-            Input.Insert(System.Math.Max(0, System.Math.Min(index, Input.Count)), new_param);
+            if (param == null || side.Contains(param)) return false;
+            param.GetType().GetProperty(nameof(IGH_Param.Owner)).SetValue(param, _owner);
+            side.Insert(System.Math.Max(0, System.Math.Min(index, side.Count)), param);
             return true;
         }
 
-        public bool RegisterOutputParam(IGH_Param new_param) => RegisterOutputParam(new_param, Output.Count);
-
-        public bool RegisterOutputParam(IGH_Param new_param, int index)
-        {
-            if (new_param == null || Output.Contains(new_param)) return false;
-            Own(new_param);
-            Output.Insert(System.Math.Max(0, System.Math.Min(index, Output.Count)), new_param);
-            return true;
-        }
+        public bool RegisterInputParam(IGH_Param new_param) => Register(Input, new_param, Input.Count);
+        public bool RegisterInputParam(IGH_Param new_param, int index) => Register(Input, new_param, index);
+        public bool RegisterOutputParam(IGH_Param new_param) => Register(Output, new_param, Output.Count);
+        public bool RegisterOutputParam(IGH_Param new_param, int index) => Register(Output, new_param, index);
 
         /// <summary>Takes the input away with its wires and data.</summary>
         public bool UnregisterInputParameter(IGH_Param param)
@@ -73,12 +62,8 @@ namespace Grasshopper.Kernel
         /// <summary>The parameters changed: the component's box is laid out again.</summary>
         public void OnParametersChanged()
         {
-            (_owner.Attributes as IGH_Attributes)?.ExpireLayout();
-            ParametersChanged++;
+            _owner.Attributes?.ExpireLayout();
         }
-
-        /// <summary>How many times the parameters were reported changed.</summary>
-        public int ParametersChanged { get; private set; }
     }
 
     public abstract partial class GH_Component
