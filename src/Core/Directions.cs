@@ -101,6 +101,9 @@ namespace FacadeTools.Core
                 total += Vector3d.CrossProduct(previous - frame.Origin, current - frame.Origin) * frame.ZAxis;
                 previous = current;
             }
+            // A closed curve's samples stop short of its seam, so the step back to the first closes it.
+            if (curve.IsClosed)
+                total += Vector3d.CrossProduct(previous - frame.Origin, curve.PointAt(steps[0]) - frame.Origin) * frame.ZAxis;
             return total;
         }
 

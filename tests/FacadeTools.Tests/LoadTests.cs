@@ -21,6 +21,7 @@ namespace FacadeTools.Tests
 
             var project = XDocument.Load(Paths.Source("FacadeTools.csproj"));
             Assert.Equal(project.Descendants("Version").Single().Value, loaded.Info.Version);
+            Assert.Matches(@"built \d{4}-\d\d-\d\d \d\d:\d\d UTC", loaded.Info.Description);
         }
     }
 }

@@ -86,6 +86,23 @@ namespace FacadeTools.Tests
         }
 
         [Fact]
+        public void AroundTurnsOnlyTheWindowWoundAgainstTheGuide()
+        {
+            var doc = new GH_Document();
+            var c = Place(doc);
+            c.Matching = Rule.Around;
+            PolylineCurve Window(params double[] xy) =>
+                new PolylineCurve(Enumerable.Range(0, xy.Length / 2).Select(i => new Point3d(xy[2 * i], xy[2 * i + 1], 0)));
+            Curves(c, new GH_Path(0),
+                Window(0, 0, 1.2, 0, 1.2, 1.5, 0, 1.5, 0, 0),
+                Window(30, 0, 30, 1.5, 31.2, 1.5, 31.2, 0, 30, 0),
+                Window(61.2, 0.75, 61.2, 1.5, 60, 1.5, 60, 0, 61.2, 0, 61.2, 0.75));
+            doc.NewSolution(true);
+
+            Assert.Equal(new object[] { false, true, false }, Out(c, 1, 0));
+        }
+
+        [Fact]
         public void KeysOnMatchingPathsGroupAcrossBranches()
         {
             var doc = new GH_Document();
