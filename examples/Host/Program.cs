@@ -31,12 +31,12 @@ static class Program
         var category = loaded.Components.Select(c => c.Category).FirstOrDefault() ?? info.Name;
         var server = Instances.ComponentServer;
         Console.WriteLine($"Category \"{category}\": short name \"{server.GetCategoryShortName(category)}\", " +
-                          $"symbol '{server.GetCategorySymbolName(category)}', icon {(server.GetCategoryIcon(category) != null ? "yes" : "no")}");
+                          $"symbol '{server.GetCategorySymbolName(category)}', icon {Size(server.GetCategoryIcon(category))}");
         Console.WriteLine();
 
         foreach (var component in loaded.Components)
         {
-            Console.WriteLine($"{component.Name} ({component.NickName}) - {component.Category} / {component.SubCategory}");
+            Console.WriteLine($"{component.Name} ({component.NickName}) - {component.Category} / {component.SubCategory}, icon {Size(component.Icon_24x24)}");
             foreach (var p in component.Params.Input)
                 Console.WriteLine($"   in  {p.NickName,-3} {p.Name} [{p.TypeName}, {p.Access}{(p.Optional ? ", optional" : "")}]");
             foreach (var p in component.Params.Output)
@@ -89,6 +89,8 @@ static class Program
         Console.WriteLine($"  Message: {solved.Message}");
         return 0;
     }
+
+    static string Size(System.Drawing.Image icon) => icon == null ? "none" : $"{icon.Width}x{icon.Height}";
 
     /// <summary>A typed value: a number, a boolean, a point "x,y,z", a curve "x,y,z x,y,z ...", or text.</summary>
     static object Parse(string text)

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using FacadeTools.Components;
 using FacadeTools.Core;
+using Grasshopper.GUI;
 using Grasshopper.Kernel;
+using Grasshopper.Kernel.Attributes;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
@@ -29,6 +31,19 @@ namespace FacadeTools.Tests
             var data = c.Params.Output[index].VolatileData;
             var items = path == null ? data.AllData(true) : data.get_Branch(path).Cast<IGH_Goo>();
             return items.Select(g => g.ScriptVariable()).ToList();
+        }
+
+        [Fact]
+        public void HoveringOverAnInputShowsWhatItTakes()
+        {
+            var c = new CurveToSegmentsComponent();
+            c.Attributes.PerformLayout();
+            var grip = ((GH_ComponentAttributes)c.Attributes).InputGrip(2);
+            var tip = new GH_TooltipDisplayEventArgs();
+            c.Attributes.SetupTooltip(new System.Drawing.PointF(grip.X + 3, grip.Y), tip);
+
+            Assert.Equal("Min length (L)", tip.Title);
+            Assert.StartsWith("The shortest segment worth building. Zero allows any length.", tip.Text);
         }
 
         static List<Curve> Segments(CurveToSegmentsComponent c, GH_Path path = null) => Out(c, 0, path).Cast<Curve>().ToList();

@@ -18,6 +18,7 @@ namespace FacadeTools.Tests
             Assert.Equal('F', Instances.ComponentServer.GetCategorySymbolName("Facade Tools"));
             Assert.Equal(7, loaded.Components.Count);
             Assert.All(loaded.Components, c => Assert.Equal("Facade Tools", c.Category));
+            Assert.All(loaded.Components, c => Assert.Equal(new System.Drawing.Size(24, 24), c.Icon_24x24.Size));
 
             var project = XDocument.Load(Paths.Source("FacadeTools.csproj"));
             Assert.Equal(project.Descendants("Version").Single().Value, loaded.Info.Version);

@@ -89,6 +89,28 @@ public class StretchTests
     }
 
     [Fact]
+    public void AnExtrusionIsStretchedAsAnExtrusion()
+    {
+        var box = Extrusion.Create(new Rectangle3d(Plane.WorldXY, 10, 10).ToNurbsCurve(), 10, true);
+        var c = Make(new object[] { box }, new object[] { AtX(5) }, 3.0);
+
+        var stretched = Assert.IsType<Extrusion>(Assert.Single(Out(c, 0)));
+        Assert.Equal(13, BoxOf(stretched).Max.X, 9);
+    }
+
+    [Fact]
+    public void EmptyingTheGeometryLeavesNothingToBakeOrDraw()
+    {
+        var c = Make(new object[] { Box(0, 10) }, new object[] { AtX(5) }, 3.0);
+        Assert.True(c.IsBakeCapable);
+
+        Assert.True(c.Params.Input[0].SetPersistentData());
+        Solve(c);
+        Assert.False(c.IsBakeCapable);
+        Assert.Empty(Drive.Preview(c));
+    }
+
+    [Fact]
     public void PlanesAddUpAndDirectionsAndTheLimitSteerThem()
     {
         var c = Bays(100.0);

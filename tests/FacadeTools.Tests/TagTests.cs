@@ -148,6 +148,35 @@ namespace FacadeTools.Tests
         }
 
         [Fact]
+        public void AReferencedPieceKeepsItsObjectThroughUndoAndReopening()
+        {
+            var doc = RhinoDoc.ActiveDoc;
+            var attributes = new ObjectAttributes { Name = "Arc D1", LayerIndex = doc.Layers.Add(new Layer { Name = "Doors" }) };
+            attributes.SetUserString("Level", "3");
+            var circle = new ArcCurve(new Circle(new Point3d(5, 1, 0), 1));
+            var id = doc.Objects.Add(circle, attributes);
+            try
+            {
+                var c = Solve(TwoTags, new[] { "K" }, new[] { "A" }, 0, new GH_Curve(circle) { ReferenceID = id });
+                string Model(TagComponent t)
+                {
+                    var model = (ModelObject)t.Params.Output[1].VolatileData.AllData(true).Single();
+                    return $"{model.Name} {model.Layer?.Path} " + string.Join(",", model.UserText.Select(p => p.Key + "=" + p.Value));
+                }
+                Assert.Equal("Arc D1 Doors Level=3,K=A", Model(c));
+
+                Drive.MenuItem(c, "Show the leaders").PerformClick();
+                c.OnPingDocument().UndoServer.Undo(c.OnPingDocument());
+                Assert.Equal("Arc D1 Doors Level=3,K=A", Model(c));
+
+                var reopened = Drive.Reopen(c, new TagComponent());
+                new GH_Document().AddObject(reopened, true);
+                Assert.Equal("Arc D1 Doors Level=3,K=A", Model(reopened));
+            }
+            finally { doc.Objects.Delete(id, true); }
+        }
+
+        [Fact]
         public void LeadersRunFromEachTagWithItsValueAndMissesAreOutlined()
         {
             // The tag sits below the lower line, so its leader reaches outside the geometry.

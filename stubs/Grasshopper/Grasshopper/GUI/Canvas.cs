@@ -144,10 +144,20 @@ namespace Grasshopper.Kernel.Attributes
         public PointF InputGrip(int index) => Grip(Owner.Params.Input.Count, index, Bounds.Left);
         public PointF OutputGrip(int index) => Grip(Owner.Params.Output.Count, index, Bounds.Right);
 
-        PointF Grip(int count, int index, float x)
+        PointF Grip(int count, int index, float x) => new PointF(x, Pivot.Y + RowHeight(count) * (index + 0.5f));
+
+        /// <summary>The height of each row of a side with this many parameters: the box's rows shared out.</summary>
+        float RowHeight(int count) => Math.Max(2, Math.Max(Owner.Params.Input.Count, Owner.Params.Output.Count)) * Row / Math.Max(1, count);
+
+        /// <summary>The input or output whose row is under the point, or null.</summary>
+        IGH_Param ParamAt(PointF point)
         {
-            float row = Math.Max(2, Math.Max(Owner.Params.Input.Count, Owner.Params.Output.Count)) * Row / Math.Max(1, count);
-            return new PointF(x, Pivot.Y + row * (index + 0.5f));
+            var inputs = Owner.Params.Input;
+            var outputs = Owner.Params.Output;
+            var side = point.X < Bounds.Left + Column(inputs) ? inputs : point.X > Bounds.Right - Column(outputs) ? outputs : null;
+            if (side == null || !Bounds.Contains(point)) return null;
+            int index = (int)Math.Floor((point.Y - Pivot.Y) / RowHeight(side.Count));
+            return index >= 0 && index < side.Count ? side[index] : null;
         }
 
         public void RenderToCanvas(GH_Canvas canvas, GH_CanvasChannel channel)
@@ -216,8 +226,9 @@ namespace Grasshopper.Kernel.Attributes
         public virtual void SetupTooltip(PointF point, GH_TooltipDisplayEventArgs e)
         {
             if (e == null) return;
-            e.Title = $"{Owner.Name} ({Owner.NickName})";
-            e.Text = Owner.Description;
+            var param = ParamAt(point);
+            e.Title = param == null ? $"{Owner.Name} ({Owner.NickName})" : $"{param.Name} ({param.NickName})";
+            e.Text = param == null ? Owner.Description : param.Description;
         }
     }
 }

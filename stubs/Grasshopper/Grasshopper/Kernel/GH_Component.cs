@@ -69,7 +69,10 @@ namespace Grasshopper.Kernel
             base.ExpireSolution(recompute);
         }
 
-        /// <summary>Collects the inputs' data and solves, as the document's solver does.</summary>
+        /// <summary>
+        /// Collects the inputs' data and solves, as the document's solver does: BeforeSolveInstance and
+        /// AfterSolveInstance run every time, SolveInstance only when each required input has data.
+        /// </summary>
         public void ComputeData()
         {
             Expired = false;
@@ -84,14 +87,13 @@ namespace Grasshopper.Kernel
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"Input parameter {input.NickName} failed to collect data");
                     missing = true;
                 }
-            if (missing) return;
 
             BeforeSolveInstance();
             var access = new GH_DataAccess(this);
             var shaped = Params.Input.Where(p => p.Access != GH_ParamAccess.tree).ToList();
             var items = shaped.Where(p => p.Access == GH_ParamAccess.item).ToList();
             var lead = shaped.OrderByDescending(p => p.VolatileData.PathCount).FirstOrDefault();
-            int branches = Math.Max(1, lead?.VolatileData.PathCount ?? 1);
+            int branches = missing ? 0 : Math.Max(1, lead?.VolatileData.PathCount ?? 1);
             for (int b = 0; b < branches; b++)
             {
                 var path = lead != null && lead.VolatileData.PathCount > 0

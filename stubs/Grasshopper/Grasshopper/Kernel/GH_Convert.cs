@@ -46,6 +46,7 @@ namespace Grasshopper.Kernel
             Polyline p => new GH_Curve(new PolylineCurve(p)),
             Curve c => new GH_Curve(c),
             Brep b => new GH_Brep(b),
+            Extrusion e => new GH_Geometry(e),
             Surface s => new GH_Surface(s),
             Mesh m => new GH_Mesh(m),
             GeometryBase g => new GH_Geometry(g),

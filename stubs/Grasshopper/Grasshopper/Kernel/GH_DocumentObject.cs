@@ -59,6 +59,8 @@ namespace Grasshopper.Kernel
         public string SubCategory { get; }
         public virtual GH_Exposure Exposure => GH_Exposure.primary;
         protected virtual Bitmap Icon => null;
+        /// <summary>The icon Grasshopper shows on its ribbon and on the canvas.</summary>
+        public Bitmap Icon_24x24 => Icon;
 
         /// <summary>The document that holds this object, set when it is added.</summary>
         internal GH_Document Document { get; set; }

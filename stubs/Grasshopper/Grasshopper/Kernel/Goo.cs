@@ -82,6 +82,20 @@ namespace Grasshopper.Kernel.Types
             return copy;
         }
 
+        /// <summary>The value with the id of the document object it came from, so a reopened file finds it again.</summary>
+        public override bool Write(GH_IWriter writer)
+        {
+            writer.SetString("ReferenceID", ReferenceID.ToString());
+            return base.Write(writer);
+        }
+
+        public override bool Read(GH_IReader reader)
+        {
+            string id = null;
+            ReferenceID = reader.TryGetString("ReferenceID", ref id) ? new Guid(id) : Guid.Empty;
+            return base.Read(reader);
+        }
+
         public override bool CastTo<Q>(out Q target)
         {
             if (Value is Brep brep && typeof(Q) == typeof(Surface) && brep.Faces.Count == 1)
