@@ -13,15 +13,8 @@ namespace Rhino.Display
 {
     public enum PointStyle
     {
-        Simple,
-        ControlPoint,
         ActivePoint,
-        X,
-        RoundSimple,
-        RoundControlPoint,
         RoundActivePoint,
-        Square,
-        Circle,
     }
 
     public class RhinoViewport
@@ -63,8 +56,6 @@ namespace Rhino.Display
             public int Size { get; }
             /// <summary>The text of the text calls; the point style of DrawPoint; the pattern of DrawPatternedPolyline.</summary>
             public string Text { get; }
-
-            public override string ToString() => $"{Method} {Geometry} {Color.Name}{(Text == null ? "" : " \"" + Text + "\"")}";
         }
 
         public DisplayPipeline() : this(new RhinoViewport()) { }
@@ -78,12 +69,9 @@ namespace Rhino.Display
 
         private static Point3d[] Points(IEnumerable<Point3d> points) => points?.ToArray() ?? new Point3d[0];
 
-        public void DrawLine(Line line, Color color) => Record(nameof(DrawLine), line, color, 1);
         public void DrawLine(Line line, Color color, int thickness) => Record(nameof(DrawLine), line, color, thickness);
         public void DrawArrow(Line line, Color color) => Record(nameof(DrawArrow), line, color, 1);
-        public void DrawCurve(Curve curve, Color color) => Record(nameof(DrawCurve), curve, color, 1);
         public void DrawCurve(Curve curve, Color color, int thickness) => Record(nameof(DrawCurve), curve, color, thickness);
-        public void DrawPoint(Point3d point, Color color) => Record(nameof(DrawPoint), point, color, 3);
         public void DrawPoint(Point3d point, PointStyle style, int radius, Color color) => Record(nameof(DrawPoint), point, color, radius, style.ToString());
         public void DrawPolyline(IEnumerable<Point3d> polyline, Color color) => Record(nameof(DrawPolyline), Points(polyline), color, 1);
         public void DrawPolyline(IEnumerable<Point3d> polyline, Color color, int thickness) => Record(nameof(DrawPolyline), Points(polyline), color, thickness);
@@ -94,12 +82,10 @@ namespace Rhino.Display
         public void DrawPatternedPolyline(IEnumerable<Point3d> points, Color color, int pattern, int thickness, bool close)
             => Record(nameof(DrawPatternedPolyline), Closed(Points(points), close), color, thickness, "0x" + pattern.ToString("X4"));
 
-        public void DrawBrepWires(Brep brep, Color color) => Record(nameof(DrawBrepWires), brep, color, 1);
         public void DrawBrepWires(Brep brep, Color color, int wireDensity) => Record(nameof(DrawBrepWires), brep, color, wireDensity);
         public void DrawMeshWires(Mesh mesh, Color color) => Record(nameof(DrawMeshWires), mesh, color, 1);
         public void DrawExtrusionWires(Extrusion extrusion, Color color) => Record(nameof(DrawExtrusionWires), extrusion, color, 1);
         public void DrawSurface(Surface surface, Color wireColor, int wireDensity) => Record(nameof(DrawSurface), surface, wireColor, wireDensity);
-        public void DrawBox(BoundingBox box, Color color) => Record(nameof(DrawBox), box, color, 1);
         public void DrawBox(BoundingBox box, Color color, int thickness) => Record(nameof(DrawBox), box, color, thickness);
 
         /// <summary>Records a duplicate, since callers dispose their annotations when they redraw.</summary>
@@ -108,9 +94,6 @@ namespace Rhino.Display
 
         public void Draw2dText(string text, Color color, Point3d worldLocation, bool middleJustified, int height)
             => Record(nameof(Draw2dText), worldLocation, color, height, text);
-
-        public void Draw2dText(string text, Color color, Point2d screenLocation, bool middleJustified, int height)
-            => Record(nameof(Draw2dText), screenLocation, color, height, text);
 
         /// <summary>Records a copy of the text, since callers dispose theirs when they redraw.</summary>
         public void Draw3dText(Text3d text, Color color)
@@ -123,8 +106,6 @@ namespace Rhino.Display
     /// <summary>Stand-in for Rhino's 3d text for display: text on a plane, with its height, face and alignment.</summary>
     public class Text3d : IDisposable
     {
-        public Text3d(string text) : this(text, Plane.WorldXY, 1.0) { }
-
         public Text3d(string text, Plane plane, double height)
         {
             Text = text;

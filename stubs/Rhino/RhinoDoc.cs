@@ -12,8 +12,8 @@ namespace Rhino
         public RhinoDoc()
         {
             Objects = new ObjectTable(this);
-            Layers = new LayerTable(this);
-            DimStyles = new DimStyleTable(this);
+            Layers = new LayerTable();
+            DimStyles = new DimStyleTable();
         }
 
         /// <summary>The document commands work on; there is one from the start. A host may swap it or set it to null.</summary>
@@ -26,7 +26,6 @@ namespace Rhino
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
         public UnitSystem PageUnitSystem { get; set; } = UnitSystem.Millimeters;
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
-        public double ModelAngleToleranceRadians { get; set; } = RhinoMath.ToRadians(1.0);
 
         /// <summary>Fresh attributes on the current layer, as Rhino gives a new object.</summary>
         public ObjectAttributes CreateDefaultAttributes() => new ObjectAttributes { LayerIndex = Layers.CurrentLayerIndex };

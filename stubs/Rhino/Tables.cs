@@ -1,10 +1,9 @@
 // Stand-in for RhinoCommon's document tables (Rhino.DocObjects.Tables): the object table keeps
 // what is added to a RhinoDoc (a duplicate of the geometry with a copy of the attributes, under a
-// new id, or under the attributes' ObjectId when that is set and free, as Rhino does) and lists it; the layer table holds a "Default" layer and whatever a host adds; the
+// new id, or under the attributes' ObjectId when that is set and free, as Rhino does) and finds it by id; the layer table holds a "Default" layer and whatever a host adds; the
 // dimension style table holds the current style, which has an id so that duplicates of it can
 // be set as overrides.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Rhino.DocObjects;
@@ -12,17 +11,13 @@ using Rhino.Geometry;
 
 namespace Rhino.DocObjects.Tables
 {
-    public sealed class ObjectTable : IEnumerable<RhinoObject>
+    public sealed class ObjectTable
     {
-        private readonly List<RhinoObject> _objects = new List<RhinoObject>();
         private readonly Dictionary<Guid, RhinoObject> _byId = new Dictionary<Guid, RhinoObject>();
 
         internal ObjectTable(RhinoDoc document) => Document = document;
 
         public RhinoDoc Document { get; }
-        public int Count => _objects.Count;
-
-        public Guid Add(GeometryBase geometry) => Add(geometry, null);
 
         /// <summary>
         /// Stores a duplicate of the geometry with a copy of the attributes (default ones for null),
@@ -38,54 +33,30 @@ namespace Rhino.DocObjects.Tables
             var stored = attributes?.Duplicate() ?? Document.CreateDefaultAttributes();
             var id = stored.ObjectId != Guid.Empty && !_byId.ContainsKey(stored.ObjectId) ? stored.ObjectId : Guid.NewGuid();
             stored.ObjectId = id;
-            var added = new RhinoObject(Document, id, copy, stored);
-            _objects.Add(added);
-            _byId[id] = added;
+            _byId[id] = new RhinoObject(Document, copy, stored);
             return id;
         }
 
-        public Guid AddCurve(Curve curve) => Add(curve, null);
         public Guid AddCurve(Curve curve, ObjectAttributes attributes) => Add(curve, attributes);
-        public Guid AddText(TextEntity text) => Add(text, null);
         public Guid AddText(TextEntity text, ObjectAttributes attributes) => Add(text, attributes);
-        public Guid AddLinearDimension(LinearDimension dimension) => Add(dimension, null);
         public Guid AddLinearDimension(LinearDimension dimension, ObjectAttributes attributes) => Add(dimension, attributes);
-        public Guid AddAngularDimension(AngularDimension dimension) => Add(dimension, null);
         public Guid AddAngularDimension(AngularDimension dimension, ObjectAttributes attributes) => Add(dimension, attributes);
-        public Guid AddRadialDimension(RadialDimension dimension) => Add(dimension, null);
         public Guid AddRadialDimension(RadialDimension dimension, ObjectAttributes attributes) => Add(dimension, attributes);
 
         /// <summary>The object with this id, or null when there is none.</summary>
         public RhinoObject FindId(Guid id) => _byId.TryGetValue(id, out var found) ? found : null;
 
         /// <summary>Removes the object with this id; false when there is none.</summary>
-        public bool Delete(Guid objectId, bool quiet)
-        {
-            if (!_byId.TryGetValue(objectId, out var found)) return false;
-            _byId.Remove(objectId);
-            _objects.Remove(found);
-            return true;
-        }
-
-        public IEnumerator<RhinoObject> GetEnumerator() => _objects.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public bool Delete(Guid objectId, bool quiet) => _byId.Remove(objectId);
     }
 
-    public sealed class LayerTable : IEnumerable<Layer>
+    public sealed class LayerTable
     {
         private readonly List<Layer> _layers = new List<Layer>();
 
-        internal LayerTable(RhinoDoc document)
-        {
-            Document = document;
-            Add(new Layer { Name = "Default" });
-        }
+        internal LayerTable() => Add(new Layer { Name = "Default" });
 
-        public RhinoDoc Document { get; }
-        public int Count => _layers.Count;
-        public Layer this[int index] => _layers[index];
         public int CurrentLayerIndex { get; set; }
-        public Layer CurrentLayer => _layers[CurrentLayerIndex];
 
         /// <summary>
         /// Adds a layer (its parent, if any, by ParentLayerId) and returns its index; -1 when its name
@@ -123,31 +94,21 @@ namespace Rhino.DocObjects.Tables
                 path = parent.Name + "::" + path;
             return path;
         }
-
-        public IEnumerator<Layer> GetEnumerator() => _layers.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public sealed class DimStyleTable : IEnumerable<DimensionStyle>
+    public sealed class DimStyleTable
     {
         private readonly List<DimensionStyle> _styles = new List<DimensionStyle>();
 
-        internal DimStyleTable(RhinoDoc document)
+        internal DimStyleTable()
         {
-            Document = document;
             var style = new DimensionStyle { Name = "Default", Id = Guid.NewGuid(), Index = 0, Font = new Font("Arial") };
             _styles.Add(style);
         }
 
-        public RhinoDoc Document { get; }
-        public int Count => _styles.Count;
-        public DimensionStyle this[int index] => _styles[index];
         public int CurrentIndex { get; private set; }
 
         /// <summary>The current dimension style; a host may change it in place.</summary>
         public DimensionStyle Current => _styles[CurrentIndex];
-
-        public IEnumerator<DimensionStyle> GetEnumerator() => _styles.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

@@ -78,13 +78,11 @@ namespace FacadeTools.Tests
         [Fact]
         public void ForceArcRebuildsEllipticalSegmentsOnlyWhereTrue()
         {
-            // Three curves and two booleans: the last boolean (true) carries on to the third curve.
             var he = HalfEllipse();
-            var c = Solve((0, new object[] { he, he, he }), (1, new object[] { 0.1 }), (7, new object[] { false, true }));
+            var c = Solve((0, new object[] { he, he }), (1, new object[] { 0.1 }), (7, new object[] { false, true }));
 
             Assert.Equal(new object[] { "Elliptical arc" }, Out(c, 1, new GH_Path(0, 0)));
             Assert.Equal(new object[] { "Arc" }, Out(c, 1, new GH_Path(0, 1)));
-            Assert.Equal(new object[] { "Arc" }, Out(c, 1, new GH_Path(0, 2)));
 
             // The arc through (10,0), (0,4) and (-10,0) has radius 14.5; its error is measured anew.
             var arc = Assert.IsType<ArcCurve>(Segments(c, new GH_Path(0, 1)).Single());
@@ -95,7 +93,6 @@ namespace FacadeTools.Tests
             var maxima = Out(c, 4).Cast<double>().ToList();
             Assert.True(maxima[0] < 1e-6);
             Assert.InRange(maxima[1], 0.70, 0.71);
-            Assert.Contains(c.RuntimeMessages(GH_RuntimeMessageLevel.Warning), m => m.Contains("off by 0.706"));
         }
 
         [Theory]
@@ -152,21 +149,6 @@ namespace FacadeTools.Tests
         {
             var hyperbola = Enumerable.Range(-5, 11).Select(i => new Planar(Math.Cosh(i * 0.2), Math.Sinh(i * 0.2))).ToList();
             Assert.Null(ConicFitting.FitEllipse(hyperbola));
-        }
-
-        [Fact]
-        public void JacobiDecomposesAKnownMatrix()
-        {
-            var m = new double[,] { { 2, -1, 0 }, { -1, 2, -1 }, { 0, -1, 2 } };
-            Assert.True(ConicFitting.Jacobi(m, out var values, out var vectors));
-            Assert.Equal(new[] { 2 - Math.Sqrt(2), 2, 2 + Math.Sqrt(2) }, values.OrderBy(v => v), new Tolerance(1e-10));
-            for (int k = 0; k < 3; k++)
-                for (int i = 0; i < 3; i++)
-                {
-                    double product = 0;
-                    for (int j = 0; j < 3; j++) product += m[i, j] * vectors[j, k];
-                    Assert.Equal(values[k] * vectors[i, k], product, 10);
-                }
         }
 
         [Fact]

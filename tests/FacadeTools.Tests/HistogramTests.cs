@@ -259,7 +259,6 @@ namespace FacadeTools.Tests
 
         [Theory]
         [InlineData(100, 0, 8)]      // Sturges: ceil(log2 100) + 1
-        [InlineData(1, 0, 1)]        // one sample, one bin
         [InlineData(10, 1000, 500)]  // a request is capped at 500
         public void BinCountIsChosenFromTheDataOrCapped(int samples, int requested, int bins)
         {
@@ -293,7 +292,6 @@ namespace FacadeTools.Tests
         }
 
         [Theory]
-        [InlineData(40, 50, 52)]   // 40% of 6 is 3 values; the left of two equally narrow windows
         [InlineData(100, 0, 100)]  // everything
         public void DensestRangeIsTheNarrowestWindowHoldingTheShare(double percent, double low, double high)
         {

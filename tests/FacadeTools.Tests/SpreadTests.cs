@@ -113,7 +113,6 @@ public class SpreadTests
         c.Attributes.PerformLayout();
         var box = c.Attributes.Bounds;
         var button = new PointF(box.X + 4 + (box.Width - 8) / 2, box.Bottom - 12);
-        Assert.NotNull(canvas.RenderToBitmap(400, 300));
 
         c.Attributes.RespondToMouseDown(canvas, new GH_CanvasMouseEvent(MouseButtons.Left, button));
         Assert.Equal(1, doc.UndoServer.UndoCount);

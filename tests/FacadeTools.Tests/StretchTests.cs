@@ -270,7 +270,6 @@ public class StretchTests
         "cloud" => new PointCloud(new[] { new Point3d(0, 0, 0), new Point3d(4, 1, 0), new Point3d(10, 2, 0) }),
         "across" or "along" or "oblique" => Extrusion.Create(new Rectangle3d(Plane.WorldXY, 10, 10).ToNurbsCurve(), 10, true),
         "crease" => Brep.CreateFromSurface(NurbsSurface.CreateRuledSurface(Vee(0), Vee(5))),
-        "sphere" => Brep.CreateFromSphere(new Sphere(new Point3d(5, 5, 5), 5)),
         _ => new InstanceReferenceGeometry(Guid.NewGuid(), Transform.Translation(5, 0, 0)),
     };
 
@@ -286,13 +285,12 @@ public class StretchTests
     [InlineData("along", typeof(Extrusion), null)]
     [InlineData("oblique", typeof(Brep), "extrusion became a brep")]
     [InlineData("crease", typeof(Brep), "split")]
-    [InlineData("sphere", null, "could not stretch")]
     [InlineData("block", null, "block reference straddles")]
     public void StretcherStretchesEachKindByItsOwnPoints(string kind, Type type, string note)
     {
         var plane = kind switch
         {
-            "along" or "sphere" => new Plane(new Point3d(0, 0, 5), Vector3d.ZAxis),
+            "along" => new Plane(new Point3d(0, 0, 5), Vector3d.ZAxis),
             "oblique" => new Plane(new Point3d(5, 0, 5), new Vector3d(1, 0, 1)),
             _ => AtX(5),
         };

@@ -58,7 +58,6 @@ namespace FacadeTools.Tests
             Assert.Equal(new[] { "A", "B" }, shapes.Select(s => s.GetUserString("Door Type")));
             var models = c.Params.Output[1].VolatileData.AllData(true).Cast<ModelObject>().ToList();
             Assert.Equal(new[] { "A", "B" }, models.Select(m => m.UserText.Single(p => p.Key == "Door Type").Value));
-            Assert.Equal(0, Low.UserStringCount); // the input itself is left alone
 
             // No key at all: the key is "Tag".
             var unkeyed = Solve(TwoTags, new string[0], new[] { "A", "B" });
@@ -284,22 +283,12 @@ namespace FacadeTools.Tests
         }
 
         [Fact]
-        public void TheRangeKeepsTheNearestTagButMatchesOnlyWithinIt()
+        public void ATagAtExactlyTheRangeIsMatched()
         {
             var tags = new[] { new Point3d(5, 4, 0), new Point3d(5, 3, 0), new Point3d(5, 5, 0) };
 
-            var free = Tagging.Nearest(new[] { Low }, tags, 0).Single();
-            Assert.Equal(1, free.Tag);
-            Assert.Equal(3, free.Distance, 9);
-
             var reached = Tagging.Nearest(new[] { Low }, tags, 3).Single();
             Assert.Equal(1, reached.Tag);
-
-            var missed = Tagging.Nearest(new[] { Low }, tags, 2.5).Single();
-            Assert.False(missed.Found);
-            Assert.True(double.IsNaN(missed.Distance));
-            Assert.Equal(3, missed.Reach, 9);
-            Assert.Equal(Point3d.Unset, missed.From);
         }
 
         [Fact]

@@ -25,9 +25,7 @@ namespace GH_IO.Serialization
         bool ItemExists(string name);
         bool GetBoolean(string item_name);
         int GetInt32(string item_name);
-        double GetDouble(string item_name);
         string GetString(string item_name);
-        Color GetDrawingColor(string item_name);
         bool TryGetBoolean(string item_name, ref bool value);
         bool TryGetInt32(string item_name, ref int value);
         bool TryGetDouble(string item_name, ref double value);

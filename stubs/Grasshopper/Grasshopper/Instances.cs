@@ -51,7 +51,7 @@ namespace Grasshopper.Kernel
         {
             if (assembly == null) throw new ArgumentNullException(nameof(assembly));
             var types = assembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null).ToList();
-            var loaded = new GH_LoadedAssembly(assembly);
+            var loaded = new GH_LoadedAssembly();
             foreach (var type in types.Where(t => typeof(GH_AssemblyPriority).IsAssignableFrom(t)))
                 if (((GH_AssemblyPriority)Activator.CreateInstance(type)).PriorityLoad() == GH_LoadingInstruction.Abort)
                     return loaded;
@@ -65,9 +65,8 @@ namespace Grasshopper.Kernel
 
     public sealed class GH_LoadedAssembly
     {
-        internal GH_LoadedAssembly(Assembly assembly) { Assembly = assembly; }
+        internal GH_LoadedAssembly() { }
 
-        public Assembly Assembly { get; }
         public GH_AssemblyInfo Info { get; internal set; }
         public List<GH_Component> Components { get; } = new List<GH_Component>();
     }

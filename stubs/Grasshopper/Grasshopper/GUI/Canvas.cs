@@ -29,13 +29,12 @@ namespace Grasshopper.GUI
     {
         public string Title { get; set; }
         public string Text { get; set; }
-        public string Description { get; set; }
     }
 }
 
 namespace Grasshopper.GUI.Canvas
 {
-    public enum GH_CanvasChannel { Groups, Wires, Objects, Overlay }
+    public enum GH_CanvasChannel { Wires, Objects, Overlay }
 
     public enum GH_ObjectResponse { Ignore, Capture, Release, Handled }
 

@@ -102,12 +102,10 @@ namespace Grasshopper.Kernel.Undo
     {
         public GH_UndoRecord(string name, IEnumerable<IGH_UndoAction> actions)
         {
-            Name = name;
             Actions = actions?.ToList() ?? new List<IGH_UndoAction>();
         }
 
         public Guid Guid { get; } = Guid.NewGuid();
-        public string Name { get; }
         public IList<IGH_UndoAction> Actions { get; }
     }
 

@@ -10,7 +10,7 @@ using Grasshopper.Kernel.Undo.Actions;
 
 namespace Grasshopper.Kernel
 {
-    public enum GH_Exposure { hidden = 0, primary = 2, secondary = 4, tertiary = 8 }
+    public enum GH_Exposure { primary = 2 }
 
     public interface IGH_DocumentObject
     {

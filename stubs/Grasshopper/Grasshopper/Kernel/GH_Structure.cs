@@ -8,14 +8,13 @@ using Grasshopper.Kernel.Types;
 
 namespace Grasshopper.Kernel.Data
 {
-    public sealed class GH_Path : IComparable<GH_Path>, IEquatable<GH_Path>
+    public sealed class GH_Path : IComparable<GH_Path>
     {
         readonly int[] _indices;
 
         public GH_Path(params int[] indices) { _indices = indices is { Length: > 0 } ? (int[])indices.Clone() : new[] { 0 }; }
 
         public int Length => _indices.Length;
-        public int this[int index] => _indices[index];
         public int[] Indices => (int[])_indices.Clone();
 
         public GH_Path AppendElement(int index) => new GH_Path(_indices.Concat(new[] { index }).ToArray());
@@ -27,9 +26,6 @@ namespace Grasshopper.Kernel.Data
             return Length.CompareTo(other.Length);
         }
 
-        public bool Equals(GH_Path other) => other is not null && CompareTo(other) == 0;
-        public override bool Equals(object obj) => Equals(obj as GH_Path);
-        public override int GetHashCode() => _indices.Aggregate(17, (h, i) => h * 31 + i);
         public override string ToString() => "{" + string.Join(";", _indices) + "}";
     }
 
@@ -71,7 +67,5 @@ namespace Grasshopper.Kernel.Data
 
         public IEnumerable<IGH_Goo> AllData(bool skipNulls) =>
             _branches.Values.SelectMany(b => b).Cast<IGH_Goo>().Where(g => !skipNulls || g != null);
-
-        public override string ToString() => $"{PathCount} branches, {DataCount} items";
     }
 }

@@ -238,7 +238,6 @@ namespace Grasshopper.Kernel.Types
     {
         public GH_Surface() { }
         public GH_Surface(Surface surface) : base(surface?.ToBrep()) { }
-        public GH_Surface(Brep brep) : base(brep) { }
     }
 
     public class GH_Mesh : GH_GeometricGoo<Mesh>

@@ -166,8 +166,6 @@ namespace Grasshopper.Kernel
             }
             return true;
         }
-
-        public override string ToString() => $"{Name} ({NickName})";
     }
 }
 

@@ -21,7 +21,6 @@ namespace Grasshopper.Rhinoceros
         readonly Color _color;
         public ModelColor(Color color) { _color = color; }
         public static implicit operator Color(ModelColor color) => color._color;
-        public override string ToString() => _color.ToString();
     }
 
     public readonly struct ModelContentName
