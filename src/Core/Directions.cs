@@ -93,17 +93,16 @@ namespace FacadeTools.Core
 
             double total = 0.0;
             var previous = curve.PointAt(steps[0]);
-            for (int i = 1; i < steps.Length; i++)
+            // A closed curve's samples stop short of its seam, so one more step, back to the first, closes it.
+            int count = curve.IsClosed ? steps.Length + 1 : steps.Length;
+            for (int i = 1; i < count; i++)
             {
-                var current = curve.PointAt(steps[i]);
+                var current = curve.PointAt(steps[i % steps.Length]);
                 // Each term is twice the signed area swept between two samples as seen from the
                 // origin along Z.
                 total += Vector3d.CrossProduct(previous - frame.Origin, current - frame.Origin) * frame.ZAxis;
                 previous = current;
             }
-            // A closed curve's samples stop short of its seam, so the step back to the first closes it.
-            if (curve.IsClosed)
-                total += Vector3d.CrossProduct(previous - frame.Origin, curve.PointAt(steps[0]) - frame.Origin) * frame.ZAxis;
             return total;
         }
 
