@@ -171,8 +171,8 @@ internal static class Iconography
                     {
                         // The bytes are copied out first because a Bitmap made from a stream needs
                         // that stream alive for its whole life, and the resource stream is
-                        // disposed here.
-                        using var buffer = new System.IO.MemoryStream();
+                        // disposed here; the copy is left open for the cached bitmap.
+                        var buffer = new System.IO.MemoryStream();
                         stream.CopyTo(buffer);
                         buffer.Position = 0;
                         _brand = new System.Drawing.Bitmap(buffer);

@@ -101,9 +101,9 @@ namespace FacadeTools.Components
             // picking up an extra tick through floating-point error.
             ticks = (int)Math.Ceiling(peak / step - 1e-9) + 1;
             if (ticks < 2) { ticks = 2; }
-            // When the tick count hits the cap, axisMax can fall below the peak, and the tallest
-            // bars then run past the plot top.
-            if (ticks > ChartOptions.MaxAxisLabels) { ticks = ChartOptions.MaxAxisLabels; }
+            // Past the cap, the step moves up to the next round value until the ticks fit, so the
+            // top stays at or above the peak.
+            while (ticks > ChartOptions.MaxAxisLabels) { step = NiceStep(step * 2d); ticks = (int)Math.Ceiling(peak / step - 1e-9) + 1; }
             axisMax = step * (ticks - 1);
         }
 
@@ -149,14 +149,14 @@ namespace FacadeTools.Components
                     if (options.PercentAxis)
                     {
                         double percent = value * 100d;
-                        // Percent labels drop the decimal from 10% up. Below that one decimal is
-                        // kept, so a 2.5% step reads "2.5%" and not "3%".
-                        label = percent.ToString(percent >= 10 ? "0" : "0.#", CultureInfo.InvariantCulture) + "%";
+                        // Percent labels drop the decimals from 10% up. Below that up to two are
+                        // kept, so a 2.5% step reads "2.5%" and not "3%", and 0.25% reads "0.25%".
+                        label = percent.ToString(percent >= 10 ? "0" : "0.##", CultureInfo.InvariantCulture) + "%";
                     }
                     else
                     {
-                        double rounded = Math.Round(value);
-                        label = rounded.ToString("#,0", CultureInfo.InvariantCulture);
+                        // A step of 2.5 keeps its half, so the line at 7.5 is not labelled 8.
+                        label = value.ToString("#,0.#", CultureInfo.InvariantCulture);
                     }
                     SizeF size = graphics.MeasureString(label, font);
                     graphics.DrawString(label, font, text, plot.Left - 4f - size.Width, y - size.Height / 2f);

@@ -172,10 +172,6 @@ namespace FacadeTools.Components
                 var piece = pieces[i];
                 var match = matches[i];
 
-                // _total and _hits are cleared only in BeforeSolveInstance. If SolveInstance runs
-                // several times in one solution, they add up across all of those runs.
-                _total++;
-
                 if (piece.Shape == null)
                 {
                     // A null goo has to come out as null, not be skipped: everything
@@ -186,6 +182,10 @@ namespace FacadeTools.Components
                     reach.Add(null);
                     continue;
                 }
+
+                // _total and _hits are cleared only in BeforeSolveInstance. If SolveInstance runs
+                // several times in one solution, they add up across all of those runs.
+                _total++;
 
                 // match.Tag indexes the tag list, which lines up one-to-one with the dictionaries
                 // from ReadTags.
@@ -399,8 +399,8 @@ namespace FacadeTools.Components
         protected override void AfterSolveInstance()
         {
             base.AfterSolveInstance();
-            // This reads as, for example, "7 of 9 tagged". Null inputs count toward the total but
-            // never toward the hits.
+            // This reads as, for example, "7 of 9 tagged". Null inputs count toward neither, so
+            // they are never reported as misses.
             Message = _hits + " of " + _total + " tagged";
 
             // A miss is reported the way a component that cannot carry on is:
@@ -731,7 +731,7 @@ namespace FacadeTools.Components
         protected override void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
         {
             base.Render(canvas, graphics, channel);
-            if (channel != GH_CanvasChannel.Wires || graphics == null) return;
+            if (channel != GH_CanvasChannel.Objects || graphics == null) return;
 
             DrawButtons(graphics);
         }

@@ -381,7 +381,7 @@ namespace FacadeTools.Components
         public override void DrawViewportWires(IGH_PreviewArgs args)
         {
             base.DrawViewportWires(args);
-            if (args == null || _hairs.Count == 0)
+            if (args == null)
                 return;
 
             bool selected = Attributes.Selected;

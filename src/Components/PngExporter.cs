@@ -59,25 +59,23 @@ namespace FacadeTools.Components {
 
         /// <summary>
         /// Puts the chart, at the given resolution, onto the clipboard - the same picture
-        /// <see cref="Export"/> writes to a file. If that fails, the bitmap is disposed.
+        /// <see cref="Export"/> writes to a file. The bitmap is disposed either way.
         /// </summary>
         public static void CopyToClipboard(HistogramModel model, IList<Color> stops, ChartOptions options, Size size, int scale) {
             if (!HasSomethingToDraw(model))
                 return;
 
-            // On success the bitmap is not disposed here; it stays handed to the clipboard call.
             Bitmap bitmap = Render(model, stops, options, size, scale);
             try {
                 // The second argument asks for the data to stay on the clipboard after this
-                // process exits.
+                // process exits, so the clipboard holds its own copy.
                 Clipboard.SetDataObject(bitmap, true);
                 Log.Info("chart copied to the clipboard at "
                     + bitmap.Width.ToString() + " x " + bitmap.Height.ToString() + " px.");
             } catch (System.Exception e) {
-                // Only the failure path frees the bitmap, since on success the clipboard call
-                // holds it.
-                bitmap.Dispose();
                 Log.Error("copying the chart to the clipboard", e);
+            } finally {
+                bitmap.Dispose();
             }
         }
 

@@ -40,9 +40,9 @@ namespace FacadeTools.Components {
         protected override void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel) {
             base.Render(canvas, graphics, channel);
 
-            // The button is painted once, on the wires channel, and not on every channel the base
-            // draws.
-            if (channel != GH_CanvasChannel.Wires || graphics == null)
+            // The button is painted once, on the objects channel over the component body, and not
+            // on every channel the base draws.
+            if (channel != GH_CanvasChannel.Objects || graphics == null)
                 return;
             var disabled = ((IGH_ActiveObject)Owner).Locked;
 

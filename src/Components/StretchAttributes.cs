@@ -60,8 +60,9 @@ namespace FacadeTools.Components
         protected override void Render( GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel )
         {
             base.Render( canvas, graphics, channel );
-            // The strip is drawn only on the wires channel, so it is painted once per redraw.
-            if( channel != GH_CanvasChannel.Wires || graphics == null )
+            // The strip is drawn only on the objects channel, over the component body, so it is
+            // painted once per redraw.
+            if( channel != GH_CanvasChannel.Objects || graphics == null )
                 return;
             DrawButtons( graphics );
         }

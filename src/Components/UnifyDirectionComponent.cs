@@ -2,6 +2,7 @@ namespace FacadeTools.Components;
 
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Drawing;
 using System.Windows.Forms;
 using FacadeTools.Core;
@@ -123,12 +124,20 @@ public sealed class UnifyDirectionComponent : GH_Component
             GH_ParamAccess.tree);
     }
 
+    /// <summary>Clears the last solve's arrows, even when the curve input then has nothing to solve.</summary>
+    protected override void BeforeSolveInstance()
+    {
+        base.BeforeSolveInstance();
+        _arrows.Clear();
+        _kinds.Clear();
+    }
+
     protected override void SolveInstance(IGH_DataAccess DA)
     {
         if (DA == null) throw new ArgumentNullException(nameof(DA));
 
-        // Nothing is output when the curve input yields no tree; the previous arrows are kept
-        // rather than cleared, because the clear further down is never reached.
+        // Nothing is output when the curve input yields no tree; the previous arrows were already
+        // cleared in BeforeSolveInstance.
         if (!DA.GetDataTree(0, out GH_Structure<GH_Curve> curves))
         {
             return;
@@ -138,12 +147,9 @@ public sealed class UnifyDirectionComponent : GH_Component
         // tree as no keys and falls back to each branch's path.
         DA.GetDataTree(1, out GH_Structure<IGH_Goo> keys);
 
-        _arrows.Clear();
-        _kinds.Clear();
-
         // position counts every curve slot across all branches, nulls included, so ordered keys
         // pair one to one with slots even where a curve is missing.
-        Keys matched = new(keys, curves.DataCount, this);
+        Keys matched = new(keys, curves.DataCount, curves.Paths, this);
 
         GH_Structure<GH_Curve> curveOut = new();
         GH_Structure<GH_Boolean> flipOut = new();
@@ -467,7 +473,7 @@ public sealed class UnifyDirectionComponent : GH_Component
         private readonly Dictionary<string, List<IGH_Goo>> _byPath = new(StringComparer.Ordinal);
         private readonly List<IGH_Goo> _inOrder = [];
 
-        public Keys(GH_Structure<IGH_Goo>? keys, int curveCount, GH_Component owner)
+        public Keys(GH_Structure<IGH_Goo>? keys, int curveCount, IList<GH_Path> curvePaths, GH_Component owner)
         {
             // A key tree with no items counts as no keys at all, and each curve is grouped by its
             // own branch path.
@@ -489,9 +495,10 @@ public sealed class UnifyDirectionComponent : GH_Component
             // missing key turns it off for every curve.
             _ordered = _inOrder.Count == curveCount;
 
-            // The warning is raised only when neither pairing applies and some key paths were
-            // duplicated.
-            if (!_ordered && _inOrder.Count != 0 && _byPath.Count != keys.Branches.Count)
+            // The warning is raised when pairing by order does not apply and some key paths were
+            // duplicated or some curve branch has no key branch of its own.
+            if (!_ordered && _inOrder.Count != 0 &&
+                (_byPath.Count != keys.Branches.Count || curvePaths.Any(path => !_byPath.ContainsKey(path.ToString()))))
             {
                 owner.AddRuntimeMessage(
                     GH_RuntimeMessageLevel.Warning,

@@ -203,9 +203,9 @@ namespace FacadeTools.Core
 
             var fit = ConicFitting.FitEllipse(points);
             if (fit == null) return null;
-            // Major is compared against the minimum radius, so a fit can pass with a smaller minor
-            // semi-axis.
-            if (fit.Major < options.MinimumRadius) return null;
+            // An ellipse is tightest at the ends of its major axis, where the radius of curvature
+            // is minor squared over major; that is what the minimum radius is held against.
+            if (fit.Minor * fit.Minor / fit.Major < options.MinimumRadius) return null;
 
             var centre = plane.PointAt(fit.CentreX, fit.CentreY);
             var axis = plane.XAxis * Math.Cos(fit.Rotation) + plane.YAxis * Math.Sin(fit.Rotation);

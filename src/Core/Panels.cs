@@ -249,7 +249,8 @@ namespace FacadeTools.Core
 
         private static bool Strays(Curve curve, Arc fit, double allowed)
         {
-            using var circle = new ArcCurve(fit);
+            // A closed rail goes all the way round, so it is held against the whole circle.
+            using var circle = curve.IsClosed ? new ArcCurve(new Circle(fit)) : new ArcCurve(fit);
             // Fifteen inner points at sixteenths of the length are checked; the ends are not.
             for (var i = 1; i < 16; i++)
             {

@@ -538,7 +538,7 @@ namespace FacadeTools.Core
         /// <summary>Begins the rest of a band on the next page, keeping its definition and caption.</summary>
         private static Setting Carry(Band band, List<Item> items, Rule rule)
         {
-            Band rest = new Band { Low = band.Low, High = band.High, Flat = band.Flat, Caption = band.Caption + ", continued" };
+            Band rest = new Band { Low = band.Low, High = band.High, Flat = band.Flat, Caption = band.Caption.EndsWith(", continued") ? band.Caption : band.Caption + ", continued" };
             foreach (Item item in items) { rest.Members.Add(item.Panel); }
             Setting setting = new Setting { Band = rest };
             setting.Items.AddRange(items);

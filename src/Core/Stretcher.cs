@@ -464,6 +464,13 @@ public static class Stretcher
                 }
                 return moved;
             }
+            case ArcCurve arc when field.TryUniformOffset(arc.GetBoundingBox(true), out var rigid):
+            {
+                // An arc wholly on one side of every stretch plane only moves, and stays an arc.
+                var moved = (ArcCurve)arc.Duplicate();
+                moved.Transform(Transform.Translation(rigid));
+                return moved;
+            }
             case ArcCurve arc:
                 note = "An arc crossed a stretch plane, so it is now a NURBS curve. A stretched arc is not an arc.";
                 // Arcs and other curves lose their exact form and become NURBS with moved control

@@ -63,7 +63,7 @@ public static class Treemap
                     break;
                 }
 
-                worst = Math.Min(worst, differently);
+                worst = differently;
                 weight = widened;
             }
 

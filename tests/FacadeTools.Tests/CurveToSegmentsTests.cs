@@ -98,6 +98,8 @@ namespace FacadeTools.Tests
 
             Assert.Equal(new object[] { "Elliptical arc" }, Out(c, 1, new GH_Path(0, 0)));
             Assert.Equal(new object[] { "Arc" }, Out(c, 1, new GH_Path(0, 1)));
+            // Its tightest radius, 4² / 10 = 1.6, is below a minimum radius of 5, so no ellipse is kept.
+            Assert.DoesNotContain("Elliptical arc", Out(Solve((0, new object[] { he }), (1, new object[] { 0.1 }), (3, new object[] { 5.0 })), 1));
 
             // The arc through (10,0), (0,4) and (-10,0) has radius 14.5; its error is measured anew.
             var arc = Assert.IsType<ArcCurve>(Segments(c, new GH_Path(0, 1)).Single());

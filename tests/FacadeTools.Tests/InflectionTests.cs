@@ -111,6 +111,12 @@ namespace FacadeTools.Tests
             Assert.Equal(tips, envelope);
             var mark = drawn.Single(d => d.Text == "RoundActivePoint");
             Assert.True(((Point3d)mark.Geometry).DistanceTo(new Point3d(1.5, 0, 0)) < 1e-9);
+            // A graph of zero draws no hairs, but the mark still shows.
+            c.Params.Input[3].SetPersistentData(0.0);
+            c.ExpireSolution(true);
+            var marked = Draw(c);
+            Assert.DoesNotContain(marked, d => d.Method == "DrawLine");
+            Assert.Single(marked, d => d.Text == "RoundActivePoint");
 
             c.ShowGraph = false;
             c.ExpireSolution(true);

@@ -113,6 +113,8 @@ public class SpreadTests
         c.Attributes.PerformLayout();
         var box = c.Attributes.Bounds;
         var button = new PointF(box.X + 4 + (box.Width - 8) / 2, box.Bottom - 12);
+        canvas.Viewport.VisibleRegion = box;
+        Assert.Equal(Buttons.Arrows.ToArgb(), canvas.RenderToBitmap(100, 240).GetPixel((int)((box.Width - 8) / 3 + 7), (int)(button.Y - box.Y)).ToArgb());
 
         c.Attributes.RespondToMouseDown(canvas, new GH_CanvasMouseEvent(MouseButtons.Left, button));
         Assert.Equal(1, doc.UndoServer.UndoCount);
@@ -288,6 +290,8 @@ public class SpreadTests
         //  A parabola through (±1000, 200) and the origin has the arc through those three fitted.
         var fitted = Panels.Measure(Parabola(), 0.001);
         Assert.Equal((true, 2600.0), (fitted.Fitted, Math.Round(fitted.Radius, 6)));
+        //  A closed rail 0.2 off round is held against its whole circle, and is not fitted.
+        Assert.False(Panels.Measure(NurbsCurve.CreateFromEllipse(new Ellipse(Plane.WorldXY, 1000, 999.8)), 0.001).Fitted);
 
         Assert.Null(Panels.Measure(Brep.CreateFromSphere(new Sphere(Point3d.Origin, 1000)), 0.001));
     }

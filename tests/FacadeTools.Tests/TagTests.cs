@@ -62,6 +62,12 @@ namespace FacadeTools.Tests
             // No key at all: the key is "Tag".
             var unkeyed = Solve(TwoTags, new string[0], new[] { "A", "B" });
             Assert.Equal("B", ((GeometryBase)Out(unkeyed, 0)[1]).GetUserString("Tag"));
+
+            // A null piece comes through empty and is not a miss.
+            ((Grasshopper.Kernel.Parameters.Param_GenericObject)c.Params.Input[0]).PersistentData.Append(null);
+            c.OnPingDocument().NewSolution(true);
+            Assert.Equal(new object[] { "A", "B", "" }, Out(c, 2));
+            Assert.Empty(c.RuntimeMessages(GH_RuntimeMessageLevel.Error));
         }
 
         [Fact]

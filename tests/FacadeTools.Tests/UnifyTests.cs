@@ -141,6 +141,7 @@ namespace FacadeTools.Tests
             Assert.Equal(false, Out(c, 1, 0)[1]);
             // By order the last curve joins the first one's group and is turned; by branch it is a guide.
             Assert.Equal(keys == "order", Out(c, 1, 1)[0]);
+            Assert.Equal(keys == "count", c.RuntimeMessages(GH_RuntimeMessageLevel.Warning).Any());
         }
 
         [Fact]
@@ -170,6 +171,11 @@ namespace FacadeTools.Tests
 
             c.Attributes.Selected = true;
             Assert.All(Arrows(c), a => Assert.Equal(Color.FromArgb(0, 150, 0).ToArgb(), a.Color.ToArgb()));
+
+            // With the curves gone, so are their arrows.
+            ((Param_Curve)c.Params.Input[0]).PersistentData.Clear();
+            doc.NewSolution(true);
+            Assert.Empty(Arrows(c));
         }
 
         [Fact]

@@ -165,7 +165,7 @@ namespace Grasshopper.Kernel.Attributes
             if (canvas?.Graphics != null) Render(canvas, canvas.Graphics, channel);
         }
 
-        /// <summary>Wires into each input on the wire channel, the box with its names on the object channel.</summary>
+        /// <summary>Wires into each input on the wire channel, the box over the whole bounds with its names on the object channel.</summary>
         protected virtual void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
         {
             var inputs = Owner.Params.Input;
@@ -185,7 +185,7 @@ namespace Grasshopper.Kernel.Attributes
             }
             if (channel != GH_CanvasChannel.Objects) return;
 
-            var box = new RectangleF(Pivot.X, Pivot.Y, Bounds.Width, Math.Max(2, Math.Max(inputs.Count, outputs.Count)) * Row);
+            var box = Bounds;
             using (var fill = new SolidBrush(Selected ? Color.FromArgb(140, 200, 140) : Owner.Locked ? Color.Gray : Color.FromArgb(200, 200, 200)))
                 graphics.FillRectangle(fill, box);
             graphics.DrawRectangle(Pens.Black, box.X, box.Y, box.Width, box.Height);
