@@ -282,7 +282,7 @@ public static class ConicFitting
         // A null ellipse gives MaxValue, so comparing by distance ranks it last.
         if (ellipse == null) return double.MaxValue;
 
-        double Best(double u)
+        double DistanceAt(double u)
         {
             double cu = Math.Cos(u);
             double cv = Math.Sin(u);
@@ -303,7 +303,7 @@ public static class ConicFitting
         for (int i = 0; i < coarse; i++)
         {
             double parameter = i * 2 * Math.PI / coarse;
-            double distance = Best(parameter);
+            double distance = DistanceAt(parameter);
             if (distance < best)
             {
                 best = distance;
@@ -315,8 +315,8 @@ public static class ConicFitting
         for (int i = 0; i < 40; i++)
         {
             step /= 2;
-            double low = Best(bestParameter - step);
-            double high = Best(bestParameter + step);
+            double low = DistanceAt(bestParameter - step);
+            double high = DistanceAt(bestParameter + step);
             // Each step moves only when a neighbour is strictly closer, so the distance never
             // grows.
             if (low < best)

@@ -211,8 +211,8 @@ namespace FacadeTools.Core
             var axis = plane.XAxis * Math.Cos(fit.Rotation) + plane.YAxis * Math.Sin(fit.Rotation);
             // The ellipse frame is rotated by the fitted angle inside the original plane, keeping
             // its normal.
-            var local2 = new Plane(centre, axis, Vector3d.CrossProduct(plane.ZAxis, axis));
-            var ellipse = new Ellipse(local2, fit.Major, fit.Minor);
+            var frame = new Plane(centre, axis, Vector3d.CrossProduct(plane.ZAxis, axis));
+            var ellipse = new Ellipse(frame, fit.Major, fit.Minor);
             var curve = ellipse.ToNurbsCurve();
             if (curve == null) return null;
 
@@ -310,11 +310,10 @@ namespace FacadeTools.Core
             {
                 var fallback = new List<Point3d>(count + 1);
                 for (int j = 0; j <= count; j++)
-                    fallback.Add(curve.PointAt(t0 + (t1 - t0) * j / (double)count));
+                    fallback.Add(curve.PointAt(t0 + (t1 - t0) * j / count));
                 return fallback;
             }
 
-            count = Math.Max(options.Samples, MaximumSamples < options.Samples ? options.Samples : count);
             try
             {
                 double length = trimmed.GetLength();

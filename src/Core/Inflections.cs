@@ -53,10 +53,10 @@ namespace FacadeTools.Core
 
             // A planar curve gets a fixed normal so the sign of each bend is absolute; otherwise
             // Walk compares each bend with the previous one.
-            var planarity = curve.TryGetPlane(out var plane, Planarity(curve));
+            var planar = curve.TryGetPlane(out var plane, Planarity(curve));
             // At least 24 samples are taken whatever the caller asks for.
             var looks = Sample(curve, joints, System.Math.Max(24, samples), span);
-            Walk(curve, looks, planarity ? plane.Normal : Vector3d.Unset, flat, report);
+            Walk(curve, looks, planar ? plane.Normal : Vector3d.Unset, flat, report);
 
             // A joint where the plane of bend reverses is an inflection on its own. A corner never is.
             foreach (var at in joints)
@@ -72,7 +72,7 @@ namespace FacadeTools.Core
 
             CheckSeam(curve, span, flat, report);
             Tidy(report, span);
-            report.Message = Describe(curve, report, joints.Count, corners, span, planarity);
+            report.Message = Describe(curve, report, joints.Count, corners, span, planar);
             return report;
         }
 
@@ -236,7 +236,7 @@ namespace FacadeTools.Core
             var from = domain.T0;
             // Capped at 10000 joints so a curve whose discontinuity search fails to advance cannot
             // loop forever.
-            for (var by = 0; by < 10000; by++)
+            for (var i = 0; i < 10000; i++)
             {
                 if (!curve.GetNextDiscontinuity(Continuity.G2_locus_continuous, from, domain.T1, out var at)) break;
                 // A result that does not move forward, or reaches the end, stops the search.
@@ -262,8 +262,8 @@ namespace FacadeTools.Core
         {
             const int rounds = 80;
             // Stops once the bracket is a trillionth of its starting width, or after 80 halvings.
-            var thusFar = (to - from) * 1e-12;
-            for (var i = 0; i < rounds && to - from > thusFar; i++)
+            var narrowest = (to - from) * 1e-12;
+            for (var i = 0; i < rounds && to - from > narrowest; i++)
             {
                 var middle = 0.5 * (from + to);
                 var side = Bend(curve, middle) * reference;

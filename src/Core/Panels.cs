@@ -35,7 +35,6 @@ namespace FacadeTools.Core
             // Rise is the height of the whole shape's bounding box, not of its rails.
             var rails = Rails(shape, tolerance, out var rise);
             var pieces = 0;
-            var straight = 0;
             var curved = 0;
             var length = 0d;
             var radius = 0d;
@@ -51,8 +50,7 @@ namespace FacadeTools.Core
                 pieces++;
                 length += along;
                 fitted |= reading.Fitted;
-                if (reading.Flat) straight++;
-                else
+                if (!reading.Flat)
                 {
                     curved++;
                     radius += reading.Radius;
@@ -254,10 +252,10 @@ namespace FacadeTools.Core
             // Fifteen inner points at sixteenths of the length are checked; the ends are not.
             for (var i = 1; i < 16; i++)
             {
-                var at = curve.PointAtNormalizedLength(i / 16.0);
+                var point = curve.PointAtNormalizedLength(i / 16.0);
                 // A failed closest-point search counts as straying.
-                if (!circle.ClosestPoint(at, out var wanted)) return true;
-                if (at.DistanceTo(circle.PointAt(wanted)) > allowed) return true;
+                if (!circle.ClosestPoint(point, out var t)) return true;
+                if (point.DistanceTo(circle.PointAt(t)) > allowed) return true;
             }
             return false;
         }

@@ -1,8 +1,5 @@
 namespace FacadeTools.Core;
 
-/// <summary>
-/// SegmentKind is likewise declared without any use in this code.
-/// </summary>
 public enum SegmentKind
 {
     Line,

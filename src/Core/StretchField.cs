@@ -177,10 +177,10 @@ public sealed class StretchField
 
         // The corners are compared in the limit box's own frame; a disjoint interval on any axis
         // means the limit box and this box cannot overlap.
-        var under = maxX < step.Limit.X.Min || minX > step.Limit.X.Max
+        var disjoint = maxX < step.Limit.X.Min || minX > step.Limit.X.Max
             || maxY < step.Limit.Y.Min || minY > step.Limit.Y.Max
             || maxZ < step.Limit.Z.Min || minZ > step.Limit.Z.Max;
-        if (under)
+        if (disjoint)
         {
             return Coverage.None;
         }

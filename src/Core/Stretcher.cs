@@ -262,7 +262,7 @@ public static class Stretcher
             return null;
         }
 
-        var everything = ((GeometryBase)extrusion).GetBoundingBox(true);
+        var everything = extrusion.GetBoundingBox(true);
         // No partial steps would mean a rigid move, which Apply already handles, so this only
         // proceeds when something actually cuts the extrusion.
         var partial = field.Partial(everything, out var rigid);
@@ -313,19 +313,19 @@ public static class Stretcher
     {
         var start = extrusion.PathStart;
         var end = extrusion.PathEnd;
-        var changed = end - start;
+        var path = end - start;
 
         // The full field, not just the partial steps, is used so rigid steps also carry both ends.
         var from = start + field.Offset(start);
         var to = end + field.Offset(end);
-        var length = to - from;
-        if (length.Length <= field.Tolerance)
+        var stretchedPath = to - from;
+        if (stretchedPath.Length <= field.Tolerance)
         {
             return null;
         }
         // A stretch that collapses or flips the path, e.g. a negative motion larger than the
         // length, falls back to the brep path.
-        if (length * changed <= 0)
+        if (stretchedPath * path <= 0)
         {
             return null;
         }

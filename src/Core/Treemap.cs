@@ -55,15 +55,15 @@ public static class Treemap
             for (; at + taken < count; taken++)
             {
                 var widened = weight + share[at + taken];
-                var differently = Squareness(share, at, taken + 1, widened, span, shape);
+                var widenedWorst = Squareness(share, at, taken + 1, widened, span, shape);
 
                 // A shelf thinner than least keeps growing even if squareness worsens.
-                if (!(weight / span < least) && differently > worst)
+                if (!(weight / span < least) && widenedWorst > worst)
                 {
                     break;
                 }
 
-                worst = differently;
+                worst = widenedWorst;
                 weight = widened;
             }
 
@@ -136,7 +136,7 @@ public static class Treemap
         }
 
         var height = weight / span;
-        var worst = 0d;
+        var total = 0d;
         for (var i = 0; i < count; i++)
         {
             var width = span * (share[at + i] / weight);
@@ -147,8 +147,8 @@ public static class Treemap
             // The ratio is taken against the wanted shape and folded so 2 and 0.5 both score 2; 1
             // is perfect.
             var ratio = width / height / shape;
-            worst += Math.Max(ratio, 1 / ratio);
+            total += Math.Max(ratio, 1 / ratio);
         }
-        return worst / count;
+        return total / count;
     }
 }
