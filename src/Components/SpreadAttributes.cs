@@ -44,7 +44,7 @@ namespace FacadeTools.Components {
             // on every channel the base draws.
             if (channel != GH_CanvasChannel.Objects || graphics == null)
                 return;
-            var disabled = ((IGH_ActiveObject)Owner).Locked;
+            var disabled = Owner.Locked;
 
             Buttons.Draw(graphics, _labels, Buttons.Arrows, Host.ShowLabels, Selected, disabled, Buttons.EyeMark);
         }

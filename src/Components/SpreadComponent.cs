@@ -103,7 +103,7 @@ namespace FacadeTools.Components
 
     public override GH_Exposure Exposure => GH_Exposure.primary;
 
-    protected override System.Drawing.Bitmap Icon => Iconography.Spread;
+    protected override Bitmap Icon => Iconography.Spread;
 
     internal bool ShowLabels { get => _showLabels; set => _showLabels = value; }
 
@@ -287,7 +287,7 @@ namespace FacadeTools.Components
       //  Tidied before anything uses them.
     Trim( keys );
 
-      double tolerance = GH_Component.DocumentTolerance();
+      double tolerance = DocumentTolerance();
 
       // This array is indexed by input slot and holds null where a panel could not be measured.
       // Inks skips those nulls, so the colours stay in line with the input.
@@ -306,7 +306,7 @@ namespace FacadeTools.Components
       {
         // Index, Said, Height and Written are set after Measure, so any value Measure gives them
         // is overwritten here.
-        Panel item = FacadeTools.Core.Panels.Measure( Open( goo[ i ], out ObjectAttributes source, out Dictionary<string, string> spoke ), tolerance );
+        Panel item = Panels.Measure( Open( goo[ i ], out ObjectAttributes source, out Dictionary<string, string> spoke ), tolerance );
         if ( item == null )
         {
           missed++;
@@ -358,7 +358,7 @@ namespace FacadeTools.Components
       _face = string.IsNullOrWhiteSpace( _settings.Face ) ? ( dimStyle?.Font?.FamilyName ?? "Arial" ) : _settings.Face;
 
       //  Measures lettering at the face it is drawn in, so every width below is worked out as it is drawn.
-      System.Func<string, double> ruler = Lettering.Ruler( _face, dimStyle );
+      Func<string, double> ruler = Lettering.Ruler( _face, dimStyle );
 
       var options = new SpreadOptions
       {
@@ -385,7 +385,7 @@ namespace FacadeTools.Components
 
       //  Laid out as a whole before anything is drawn.
       //
-      FacadeTools.Core.Sheet sheet = FacadeTools.Core.Spread.Arrange( pages, measurable, options );
+      Sheet sheet = Spread.Arrange( pages, measurable, options );
       if ( sheet.Bands.Count == 0 )
         return;
 
@@ -451,9 +451,9 @@ namespace FacadeTools.Components
       // plane have zero depth and would otherwise never land.
       const double Apart = 2.3283064365386963e-10;
 
-      foreach ( Rectangle3d sheet in pages )
+      foreach ( Rectangle3d page in pages )
       {
-        BoundingBox b = sheet.BoundingBox;
+        BoundingBox b = page.BoundingBox;
         foreach ( BoundingBox taken in _taken )
         {
           bool across = ( Math.Min( b.Max.X, taken.Max.X ) - Math.Max( b.Min.X, taken.Min.X ) ) > Apart;
@@ -577,13 +577,13 @@ namespace FacadeTools.Components
       // 0.01 before the report warns.
       double tolerance = sheet.Text * 0.001;
 
-      string metres = string.IsNullOrEmpty( unit ) ? string.Empty : " " + unit;
+      string suffix = string.IsNullOrEmpty( unit ) ? string.Empty : " " + unit;
 
       if ( sheet.Width > boundary.Width + tolerance )
       {
         AddRuntimeMessage( GH_RuntimeMessageLevel.Warning,
-          "At full size the sheet is " + Spread.Say( sheet.Width ) + metres + " wide and the boundary " +
-          Spread.Say( boundary.Width ) + metres + ": a band will not go any narrower than its longest panel or its " +
+          "At full size the sheet is " + Spread.Say( sheet.Width ) + suffix + " wide and the boundary " +
+          Spread.Say( boundary.Width ) + suffix + ": a band will not go any narrower than its longest panel or its " +
           "heading. It runs past the right-hand edge - widen the boundary." );
       }
 
@@ -591,7 +591,7 @@ namespace FacadeTools.Components
       {
         AddRuntimeMessage( GH_RuntimeMessageLevel.Remark,
           "A row of panels is deeper than a whole page, so it runs past the bottom of its page: " +
-          Spread.Say( sheet.Height ) + metres + " against a page " + Spread.Say( boundary.Height ) + metres + " " +
+          Spread.Say( sheet.Height ) + suffix + " against a page " + Spread.Say( boundary.Height ) + suffix + " " +
           "tall. A taller page brings it back inside." );
       }
     }
@@ -696,7 +696,7 @@ namespace FacadeTools.Components
       legend = new List<(string, Color)>();
 
       //  Sorted in the current culture, ignoring case.
-      var values = new SortedSet<string>( StringComparer.CurrentCultureIgnoreCase as IComparer<string> );
+      var values = new SortedSet<string>( StringComparer.CurrentCultureIgnoreCase );
 
       bool keyed = false;
       bool unsaid = false;
@@ -720,7 +720,7 @@ namespace FacadeTools.Components
           values.Add( value.Trim() );
       }
 
-      var ink = new Dictionary<string, Color>( StringComparer.CurrentCultureIgnoreCase );
+      var inkByValue = new Dictionary<string, Color>( StringComparer.CurrentCultureIgnoreCase );
       int slot = 0;
       foreach( string value in values)
       {
@@ -728,7 +728,7 @@ namespace FacadeTools.Components
         // current slot, not at zero. With 2 chosen colours, value 2 takes Palette[2], and value 6
         // wraps round to Palette[0].
         Color colour = slot < chosen.Count ? chosen[ slot ] : Palette[ slot % Palette.Length ];
-        ink[ value ] = colour;
+        inkByValue[ value ] = colour;
 
         legend.Add(( value, colour ));
         slot++;
@@ -754,7 +754,7 @@ namespace FacadeTools.Components
           string value = said[ i ][ 0 ];
           // The value is trimmed here the same way it was when added, so this lookup always finds
           // a value that was collected in the first pass.
-          inks[ i ] = string.IsNullOrWhiteSpace( value ) ? Unsaid : ink[ value.Trim() ];
+          inks[ i ] = string.IsNullOrWhiteSpace( value ) ? Unsaid : inkByValue[ value.Trim() ];
         }
       }
 
@@ -811,9 +811,9 @@ namespace FacadeTools.Components
 
       foreach ( Band band in sheet.Bands )
       {
-        Polyline band_line = band.Box.ToPolyline();
-        _bandLines.Add( band_line );
-        _gridBakes.Add( ( new PolylineCurve( band_line ), Band: true ) );
+        Polyline bandLine = band.Box.ToPolyline();
+        _bandLines.Add( bandLine );
+        _gridBakes.Add( ( new PolylineCurve( bandLine ), Band: true ) );
 
         if ( band.Mark.IsValid && !string.IsNullOrEmpty( band.Caption ) )
         {
@@ -864,7 +864,7 @@ namespace FacadeTools.Components
     /// The key, under the drawing on each page: what each colour means, as a swatch and its value,
     /// wrapped to the page's width.
     /// </summary>
-    void Legend(List<(string value, Color ink)> legend, Sheet sheet, System.Func<string, double> ruler)
+    void Legend(List<(string value, Color ink)> legend, Sheet sheet, Func<string, double> ruler)
     {
       if ( legend == null || legend.Count == 0 )
         return;
@@ -910,7 +910,7 @@ namespace FacadeTools.Components
     /// How much sheet below the drawing the legend needs, measured the same way it is drawn, so long
     /// legends that wrap to more rows get the room for them.
     /// </summary>
-    double Room( List<(string value, Color ink)> legend, double width, double height, System.Func<string, double> ruler )
+    double Room( List<(string value, Color ink)> legend, double width, double height, Func<string, double> ruler )
     {
       if ( legend == null || legend.Count == 0 )
         return 0;
@@ -951,10 +951,10 @@ namespace FacadeTools.Components
     /// How wide a value is written at a given text height: measured with the ruler where there is one,
     /// or estimated from its characters where there is not.
     /// </summary>
-    static double Words(string value, double text, System.Func<string, double> ruler)
+    static double Words(string value, double text, Func<string, double> ruler)
     {
       // With no ruler, the width is estimated as 0.7 of the text height per character.
-      return ruler == null ? Spread.Across( value, text, 0.7 ) : ruler( value ) * text;
+      return ruler == null ? Spread.Across( value, text, Spread.Wide ) : ruler( value ) * text;
     }
 
     /// <summary>
@@ -1000,16 +1000,16 @@ namespace FacadeTools.Components
     {
       base.AfterSolveInstance();
 
-      string sheet = _panels + ( _panels == 1 ? " panel" : " panels" );
+      string panels = _panels + ( _panels == 1 ? " panel" : " panels" );
 
       string band = _bands == 0
         ? string.Empty
         : ", " + _bands + ( _bands == 1 ? " band" : " bands" );
 
       // The page count is shown only when there is more than one page.
-      string sheets = _sheets > 1 ? ", " + _sheets + " pages" : string.Empty;
+      string pages = _sheets > 1 ? ", " + _sheets + " pages" : string.Empty;
 
-      Message = sheet + band + sheets;
+      Message = panels + band + pages;
     }
 
     /// <summary>
@@ -1117,9 +1117,9 @@ namespace FacadeTools.Components
       foreach (( Curve shape, Color ink ) in _keys )
         args.Display.DrawCurve( shape, lit ? highlighted : ink, thickness: 3 );
 
-      Color word = lit ? highlighted : _settings.Text;
+      Color colour = lit ? highlighted : _settings.Text;
       foreach ( Text3d text in _labels )
-        args.Display.Draw3dText( text, word );
+        args.Display.Draw3dText( text, colour );
     }
 
     /// <summary>
@@ -1132,7 +1132,7 @@ namespace FacadeTools.Components
     /// </summary>
     public override void BakeGeometry(RhinoDoc doc, List<Guid> obj_ids)
     {
-      BakeGeometry(doc, (ObjectAttributes) null, obj_ids);
+      BakeGeometry(doc, null, obj_ids);
     }
 
     /// <summary>
@@ -1257,13 +1257,13 @@ namespace FacadeTools.Components
     {
       base.AppendAdditionalComponentMenuItems( menu );
 
-      GH_DocumentObject.Menu_AppendItem( menu, "Sheet settings...", OnSettingsClicked ).ToolTipText =
+      Menu_AppendItem( menu, "Sheet settings...", OnSettingsClicked ).ToolTipText =
         "Typeface, the sizes of the headings, dimensions and legend, the room inside each cell, and the colours.";
 
-      GH_DocumentObject.Menu_AppendItem( menu, "Draw the sheet in the viewport", OnLabelsClicked, true, _showLabels ).ToolTipText =
+      Menu_AppendItem( menu, "Draw the sheet in the viewport", OnLabelsClicked, true, _showLabels ).ToolTipText =
         "The sheet as it will look, in the colours chosen under Sheet settings.";
 
-      GH_DocumentObject.Menu_AppendItem( menu, "Flattest first", OnOrderClicked, true, _largestFirst ).ToolTipText =
+      Menu_AppendItem( menu, "Flattest first", OnOrderClicked, true, _largestFirst ).ToolTipText =
         "Runs the sheet from the largest radius down to the smallest instead of up from it.";
     }
 
@@ -1273,9 +1273,9 @@ namespace FacadeTools.Components
     /// </summary>
     void OnSettingsClicked( object sender, EventArgs e )
     {
-      string document = RhinoDoc.ActiveDoc?.DimStyles.Current?.Font?.FamilyName;
+      string documentFace = RhinoDoc.ActiveDoc?.DimStyles.Current?.Font?.FamilyName;
 
-      using var form = new SpreadSettingsForm( _settings, document );
+      using var form = new SpreadSettingsForm( _settings, documentFace );
       if ( form.ShowDialog( Grasshopper.Instances.DocumentEditor ) != DialogResult.OK )
         return;
 
@@ -1300,28 +1300,28 @@ namespace FacadeTools.Components
       {
         foreach ( IGH_DocumentObject found in document.Objects )
         {
-          if ( found is SpreadComponent panels && !ReferenceEquals( panels, this ) )
-            others.Add( panels );
+          if ( found is SpreadComponent other && !ReferenceEquals( other, this ) )
+            others.Add( other );
         }
       }
 
       if ( document != null )
       {
         var before = new List<IGH_UndoAction>( others.Count );
-        foreach ( SpreadComponent panels in others )
-          before.Add( new GH_GenericObjectAction( panels ) );
+        foreach ( SpreadComponent other in others )
+          before.Add( new GH_GenericObjectAction( other ) );
 
         // One undo record covers every component changed, so a single undo reverts them all.
         document.UndoServer.PushUndoRecord( new GH_UndoRecord( "Sheet settings", before ) );
       }
 
-      foreach ( SpreadComponent panels in others )
+      foreach ( SpreadComponent other in others )
       {
         // Each component gets its own copy, so changing one afterwards does not change the others.
-        panels._settings = chosen.Copy();
+        other._settings = chosen.Copy();
         // Expiring without recompute, then one NewSolution, gives a single solve for the lot
         // instead of one per component.
-        panels.ExpireSolution( recompute: false );
+        other.ExpireSolution( recompute: false );
       }
 
       if ( keep )

@@ -15,7 +15,7 @@ namespace FacadeTools.Components
         private readonly NumericUpDown _top = Number( 0M ), _bottom = Number( 0M ), _left = Number( 0M ), _right = Number( 0M );
         private readonly NumericUpDown _gap = Number( 0M );
         private readonly Button _text, _dimension, _grid;
-        private readonly string _document;
+        private readonly string _documentFace;
         private readonly CheckBox _everyone = new CheckBox { Text = "Apply to every Panel Spread in this definition", Checked = true, AutoSize = true };
         private readonly CheckBox _keep = new CheckBox { Text = "Start new Panel Spread components with these", Checked = true, AutoSize = true };
 
@@ -24,7 +24,7 @@ namespace FacadeTools.Components
             // The dialog works on a copy, so Cancel leaves the caller's settings untouched.
             Settings = ( current ?? new SpreadSettings() ).Copy();
             // Falls back to Arial only for the wording of the first list entry.
-            _document = string.IsNullOrWhiteSpace( documentFace ) ? "Arial" : documentFace;
+            _documentFace = string.IsNullOrWhiteSpace( documentFace ) ? "Arial" : documentFace;
             Text = "Panel Spread - sheet settings";
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
@@ -48,10 +48,9 @@ namespace FacadeTools.Components
             foreach( FontFamily family in FontFamily.Families )
                 _face.Items.Add( family.Name );
 
-            var layout = new TableLayoutPanel { ColumnCount = 2, AutoSize = true };
-            layout.AutoSizeMode = AutoSizeMode.GrowAndShrink;
-            layout.Location = new Point( Padding.Left, Padding.Top );
-            var table = layout;
+            var table = new TableLayoutPanel { ColumnCount = 2, AutoSize = true };
+            table.AutoSizeMode = AutoSizeMode.GrowAndShrink;
+            table.Location = new Point( Padding.Left, Padding.Top );
 
             Heading( table, "Lettering" );
             Row( table, "Typeface", _face );
@@ -116,7 +115,7 @@ namespace FacadeTools.Components
             table.SetColumnSpan( control, 2 );
         }
 
-        private string DocumentChoice => "The document's own (" + _document + ")";
+        private string DocumentChoice => "The document's own (" + _documentFace + ")";
 
         private void Fill( SpreadSettings settings )
         {

@@ -149,7 +149,7 @@ namespace FacadeTools.Core
             double origin = Math.Floor(low / width) * width;
             // The sorted keys make the bands come out in ascending order of value. Empty bins
             // never get a band.
-            SortedDictionary<int, Band> dull = new SortedDictionary<int, Band>();
+            SortedDictionary<int, Band> bins = new SortedDictionary<int, Band>();
             foreach (Panel panel in kept)
             {
                 double value = byRadius ? panel.Radius : panel.Length;
@@ -157,15 +157,15 @@ namespace FacadeTools.Core
                 // Guards against a value rounding to just below the origin.
                 if (bin < 0) { bin = 0; }
                 Band band;
-                if (!dull.TryGetValue(bin, out band))
+                if (!bins.TryGetValue(bin, out band))
                 {
                     band = new Band { Low = origin + bin * width, High = origin + (bin + 1) * width };
-                    dull.Add(bin, band);
+                    bins.Add(bin, band);
                 }
                 band.Members.Add(panel);
             }
 
-            foreach (KeyValuePair<int, Band> item in dull) { sheet.Bands.Add(item.Value); }
+            foreach (KeyValuePair<int, Band> item in bins) { sheet.Bands.Add(item.Value); }
             if (flat.Count > 0)
             {
                 // The flat band is added after every binned band, so it comes last, or first once
@@ -177,7 +177,7 @@ namespace FacadeTools.Core
 
             // Bands sorted by radius fall back to length, so panels of equal radius still have a
             // stable order.
-            Comparison<Panel> order = byRadius ? (Comparison<Panel>)ByRadius : ByLength;
+            Comparison<Panel> order = byRadius ? ByRadius : ByLength;
             foreach (Band band in sheet.Bands)
             {
                 band.Members.Sort(band.Flat ? ByLength : order);
@@ -359,8 +359,8 @@ namespace FacadeTools.Core
             if (tall > room) { return false; }
 
             double top = area.V1;
-            double deepest = 0;
-            foreach (Strip strip in strips) { top = Put(sheet, strip.Bands, page.Plane, area.U0, top, strip.Depth, rule, ref deepest); }
+            double widest = 0;
+            foreach (Strip strip in strips) { top = Put(sheet, strip.Bands, page.Plane, area.U0, top, strip.Depth, rule, ref widest); }
             sheet.Width = wide;
             sheet.Height = tall;
             // The floor is measured down from the top of the page by the height actually used.
@@ -387,20 +387,20 @@ namespace FacadeTools.Core
                 Rectangle3d page = PageAt(pages, place);
                 Patch area = Area(page);
                 Plane plane = page.Plane;
-                // Despite its name, left is the lowest height content may reach: the bottom of the
-                // page raised by the footer. Room is top minus left.
-                double left = area.V0 + footer;
+                // Bottom is the lowest height content may reach: the bottom of the page raised by
+                // the footer. Room is top minus bottom.
+                double bottom = area.V0 + footer;
                 double top = area.V1;
                 bool fresh = true;
                 while (queue.Count > 0)
                 {
-                    double reach;
+                    double depth;
                     // Strips are taken while they fit the height that remains. Each one is removed
                     // from the queue only after it has been laid.
-                    List<Setting> strip = Fill(queue, area.Width, top - left + tolerance, rule, out reach);
+                    List<Setting> strip = Fill(queue, area.Width, top - bottom + tolerance, rule, out depth);
                     if (strip != null)
                     {
-                        top = Put(sheet, strip, plane, area.U0, top, reach, rule, ref widest);
+                        top = Put(sheet, strip, plane, area.U0, top, depth, rule, ref widest);
                         queue.RemoveRange(0, strip.Count);
                         fresh = false;
                         continue;
@@ -412,9 +412,9 @@ namespace FacadeTools.Core
 
                     // On a fresh page the first row is forced, so a band deeper than any page
                     // still makes progress instead of looping.
-                    double? left0 = Split(sheet, queue, plane, area, top, top - left + tolerance, fresh, rule, ref widest);
-                    if (!left0.HasValue) { break; }
-                    top = left0.Value;
+                    double? next = Split(sheet, queue, plane, area, top, top - bottom + tolerance, fresh, rule, ref widest);
+                    if (!next.HasValue) { break; }
+                    top = next.Value;
                     // After a split, whatever remains starts the next page.
                     break;
                 }
@@ -717,9 +717,9 @@ namespace FacadeTools.Core
 
         private static double Across(List<Setting> strip, double depth, Rule rule)
         {
-            double sizeds = 0;
-            foreach (Setting setting in strip) { sizeds += Narrowest(setting, depth, rule); }
-            return sizeds;
+            double total = 0;
+            foreach (Setting setting in strip) { total += Narrowest(setting, depth, rule); }
+            return total;
         }
 
         /// <summary>
@@ -937,7 +937,7 @@ namespace FacadeTools.Core
             Band band = setting.Band;
             band.Box = Frame(plane, frame);
             // The caption mark sits in the middle of the caption strip at the top of the frame.
-            band.Mark = new Plane(plane.PointAt((frame.MiddleU), frame.V1 - rule.Caption / 2), plane.XAxis, plane.YAxis);
+            band.Mark = new Plane(plane.PointAt(frame.MiddleU, frame.V1 - rule.Caption / 2), plane.XAxis, plane.YAxis);
 
             Transform toWorld = Transform.PlaneToPlane(Plane.WorldXY, plane);
             double top = frame.V1 - rule.Caption;
@@ -1074,11 +1074,11 @@ namespace FacadeTools.Core
             // Angle is in radians. An arc of a full turn or more is drawn as a whole circle.
             double angle = panel.Length / panel.Radius;
             if (angle >= 6.283185306946756) { return new ArcCurve(new Circle(Plane.WorldXY, panel.Radius)); }
-            Plane of = Plane.WorldXY;
+            Plane plane = Plane.WorldXY;
             // The start is rotated so that the arc spans equally either side of +Y around the
             // origin. Prepare then re-centres it on its bounding box.
-            of.Rotate(Math.PI / 2 - angle / 2, Vector3d.ZAxis);
-            return new ArcCurve(new Arc(of, panel.Radius, angle));
+            plane.Rotate(Math.PI / 2 - angle / 2, Vector3d.ZAxis);
+            return new ArcCurve(new Arc(plane, panel.Radius, angle));
         }
 
         private static Rectangle3d Frame(Plane plane, Patch patch)
@@ -1112,16 +1112,16 @@ namespace FacadeTools.Core
                 Gutter = gap;
                 // The cell margin is half the gutter between bands.
                 Cell = gap * 0.5;
-                Top = text * Share(options.PadTop);
-                Bottom = text * Share(options.PadBottom);
-                Left = text * Share(options.PadLeft);
-                Right = text * Share(options.PadRight);
+                Top = text * Padding(options.PadTop);
+                Bottom = text * Padding(options.PadBottom);
+                Left = text * Padding(options.PadLeft);
+                Right = text * Padding(options.PadRight);
                 Lift = text * 0.5;
-                Drop = text * Share(options.LabelGap, 0.5);
+                Drop = text * Padding(options.LabelGap, 0.5);
                 // The caption strip is one and a half heading heights deep.
                 Caption = heading * 1.5;
                 Metres = options.ToMetres > 0 ? options.ToMetres : 1;
-                Wide = options.CharacterWidth > 0 ? options.CharacterWidth : FacadeTools.Core.Spread.Wide;
+                Wide = options.CharacterWidth > 0 ? options.CharacterWidth : Spread.Wide;
                 Spacing = options.LineSpacing > 0 ? options.LineSpacing : Leading;
                 Ruler = options.Measure;
             }
@@ -1133,7 +1133,7 @@ namespace FacadeTools.Core
             /// Negative, NaN and infinite padding falls back to a default, which is 0.3 unless
             /// another fallback is given.
             /// </summary>
-            private static double Share(double value, double fallback = Stretch)
+            private static double Padding(double value, double fallback = Stretch)
             {
                 return value >= 0 && !double.IsNaN(value) && !double.IsInfinity(value) ? value : fallback;
             }
@@ -1168,7 +1168,7 @@ namespace FacadeTools.Core
             /// <summary>A measurement over a line, by the same table the drawing prints by where there is one; otherwise a wide taken with the height.</summary>
             public double Across(string line, double height)
             {
-                if (Ruler == null) { return FacadeTools.Core.Spread.Across(line, height, Wide); }
+                if (Ruler == null) { return Spread.Across(line, height, Wide); }
                 // The ruler gives a width per unit of height, so it is scaled by the height asked
                 // for.
                 return Ruler(line) * height;
