@@ -253,14 +253,14 @@ namespace FacadeTools.Components
                 Vector3d kappa = curve.CurvatureAt(samples[i]);
                 // An invalid curvature vector is treated as zero, so that point is skipped as
                 // straight.
-                double radius = kappa.IsValid ? kappa.Length : 0;
-                bend[i] = radius;
-                if (radius <= straightAt)
+                double curvature = kappa.IsValid ? kappa.Length : 0;
+                bend[i] = curvature;
+                if (curvature <= straightAt)
                     continue;
 
                 // The curvature vector divided by its length gives a unit direction; negated, the
                 // hairs point away from the centre of bending.
-                normals[i] = -kappa / radius;
+                normals[i] = -kappa / curvature;
                 // For a flat curve the side that bends is fixed, and it is the honest thing to
                 // colour by. For a space curve there is no fixed side, so the split is arbitrary.
                 turns[i] = !planar || Vector3d.CrossProduct(curve.TangentAt(samples[i]), kappa) * plane.Normal >= 0;
@@ -279,7 +279,7 @@ namespace FacadeTools.Components
 
             // Hairs are only drawn where the curve really bends.
             var run = new Polyline();
-            bool handing = false;
+            bool bending = false;
             for (int i = 0; i < samples.Length; i++)
             {
                 if (bend[i] <= straightAt)
@@ -291,7 +291,7 @@ namespace FacadeTools.Components
                     // The run is restarted after each straight stretch so the next bent stretch
                     // begins a new envelope.
                     run.Clear();
-                    handing = false;
+                    bending = false;
                     continue;
                 }
 
@@ -302,11 +302,11 @@ namespace FacadeTools.Components
                 // of the other when drawing.
                 _sides.Add(turns[i]);
                 run.Add(tip);
-                handing = true;
+                bending = true;
             }
             // The final run is added here because the loop only adds a run when it hits a straight
             // point.
-            if (handing && run.Count > 1)
+            if (bending && run.Count > 1)
                 _envelope.Add(run);
         }
 

@@ -24,9 +24,9 @@ public sealed class StretchComponent : GH_Component, IGH_VariableParameterCompon
 {
     public override Guid ComponentGuid { get; } = new("e3c1f0a2-6d47-4b91-9f2e-5a8c7d10b401");
 
-    static readonly System.Drawing.Color PlaneColour = System.Drawing.Color.FromArgb(255, 196, 62, 186);
-    static readonly System.Drawing.Color ArrowColour = System.Drawing.Color.FromArgb(255, 52, 130, 214);
-    static readonly System.Drawing.Color DimensionColour = System.Drawing.Color.FromArgb(255, 62, 62, 72);
+    static readonly Color PlaneColour = Color.FromArgb(255, 196, 62, 186);
+    static readonly Color ArrowColour = Color.FromArgb(255, 52, 130, 214);
+    static readonly Color DimensionColour = Color.FromArgb(255, 62, 62, 72);
 
     const int Inputs = 5;
     const int Outputs = 5;
@@ -69,7 +69,7 @@ public sealed class StretchComponent : GH_Component, IGH_VariableParameterCompon
 
     public override GH_Exposure Exposure => GH_Exposure.primary;
 
-    protected override System.Drawing.Bitmap Icon => Iconography.Stretch;
+    protected override Bitmap Icon => Iconography.Stretch;
 
     public override void CreateAttributes() => m_attributes = new StretchAttributes(this);
 
@@ -334,9 +334,9 @@ public sealed class StretchComponent : GH_Component, IGH_VariableParameterCompon
             // Nothing to stretch: same geometry back out, and staged for baking.
             foreach (IGH_GeometricGoo goo in geometry)
             {
-                GeometryBase b = GH_Convert.ToGeometryBase(goo);
-                if (b is not null)
-                    _bakeables.Add(new Bakeable(b, Source(goo)?.Attributes));
+                GeometryBase raw = GH_Convert.ToGeometryBase(goo);
+                if (raw is not null)
+                    _bakeables.Add(new Bakeable(raw, Source(goo)?.Attributes));
             }
             DA.SetDataList(0, geometry);
             DA.SetDataList(1, geometry.ConvertAll(WithProperties));
@@ -394,7 +394,7 @@ public sealed class StretchComponent : GH_Component, IGH_VariableParameterCompon
 
         // Said once when the Model Object output is wired and nothing in it could be filled:
         // the geometry was supplied as geometry, not as a reference to a Rhino object.
-        if (base.Params.Output[1].Recipients.Count > 0)
+        if (Params.Output[1].Recipients.Count > 0)
             if (carried.TrueForAll(p => p is null) && carried.Count > 0)
                 Say(
                     said,
@@ -459,13 +459,13 @@ public sealed class StretchComponent : GH_Component, IGH_VariableParameterCompon
 
         // One length, so one measuring direction. Where the planes do not all face the same
         // way, the measurement is approximate, and that is stated once rather than per plane.
-        Rhino.Geometry.Vector3d along = directions.Count > 0 ? directions[0] : planes[0].Normal;
+        Vector3d along = directions.Count > 0 ? directions[0] : planes[0].Normal;
         if (!along.Unitize())
             return result;
 
         for (int i = 1; i < planes.Count; i++)
         {
-            Rhino.Geometry.Vector3d n = planes[i].Normal;
+            Vector3d n = planes[i].Normal;
             // Directions that are parallel or opposite count as the same axis; only a tilt beyond
             // 1e-6 in the dot product raises the warning.
             if (n.Unitize() && Math.Abs(Math.Abs(n * along) - 1) > 1e-6)
@@ -604,24 +604,24 @@ public sealed class StretchComponent : GH_Component, IGH_VariableParameterCompon
     /// </summary>
     string Describe(int planeCount, int stepCount, BoundingBox bounds)
     {
-        string sized = null;
+        string message = null;
         if (_automaticPlanes)
         {
             // Direction is called again here, so under Longest _resolved is set even when no
             // planes were made.
             Vector3d direction = Direction(bounds);
             string across = direction.X > 0.5 ? "X" : direction.Y > 0.5 ? "Y" : "Z";
-            sized = planeCount + (planeCount == 1 ? " plane along " : " planes along ") + across;
+            message = planeCount + (planeCount == 1 ? " plane along " : " planes along ") + across;
         }
         else if (stepCount > 1)
         {
-            sized = stepCount + " planes";
+            message = stepCount + " planes";
         }
 
         if (_divideBetweenPlanes && stepCount > 1)
-            sized = sized is null ? "divided" : sized + ", divided";
+            message = message is null ? "divided" : message + ", divided";
 
-        return sized;
+        return message;
     }
 
     protected override void BeforeSolveInstance()
@@ -647,7 +647,7 @@ public sealed class StretchComponent : GH_Component, IGH_VariableParameterCompon
 
         // Motions shorter than a ten-thousandth of the bounding-box diagonal get a sheet but no
         // arrow or readout.
-        double armLength = bounds.Diagonal.Length * 0.0001;
+        double shortest = bounds.Diagonal.Length * 0.0001;
 
         for (int i = 0; i < planes.Count; i++)
         {
@@ -684,7 +684,7 @@ public sealed class StretchComponent : GH_Component, IGH_VariableParameterCompon
             // The motions list is built to the same length as the planes, so this guard only
             // matters if that pairing changes.
             Vector3d motion = i < motions.Count ? motions[i] : Vector3d.Zero;
-            if (motion.Length <= armLength)
+            if (motion.Length <= shortest)
                 continue;
 
             Line arrow = new(shown.Center, shown.Center + motion);
@@ -722,9 +722,9 @@ public sealed class StretchComponent : GH_Component, IGH_VariableParameterCompon
         double first = double.MaxValue, last = double.MinValue;
         foreach (Point3d corner in bounds.GetCorners())
         {
-            double height = corner.X * along.X + corner.Y * along.Y + corner.Z * along.Z;
-            first = Math.Min(first, height);
-            last = Math.Max(last, height);
+            double position = corner.X * along.X + corner.Y * along.Y + corner.Z * along.Z;
+            first = Math.Min(first, position);
+            last = Math.Max(last, position);
         }
 
         // Low, under the middle of the model rather than beside it.
@@ -938,8 +938,7 @@ public sealed class StretchComponent : GH_Component, IGH_VariableParameterCompon
                 // The divisor counts only the planes that made a step, so skipped or zero-distance
                 // planes do not thin the share. With a Distance of 300 and three usable planes,
                 // each moves 100.
-                var shared = new StretchStep(step.Plane, step.Motion / steps.Count) { Limit = step.Limit };
-                divided.Add(shared);
+                divided.Add(new StretchStep(step.Plane, step.Motion / steps.Count) { Limit = step.Limit });
             }
 
             // Motions for skipped planes are zero and stay zero when divided, so every plane's
@@ -1078,16 +1077,16 @@ public sealed class StretchComponent : GH_Component, IGH_VariableParameterCompon
     {
         // This tops up files that saved fewer parameters than the component now has, adding them
         // in slot order so each index gets its own kind.
-        if (base.Params.Input.Count >= Inputs && base.Params.Output.Count >= Outputs)
+        if (Params.Input.Count >= Inputs && Params.Output.Count >= Outputs)
             return;
 
-        while (base.Params.Input.Count < Inputs)
-            base.Params.RegisterInputParam(InputAt(base.Params.Input.Count));
+        while (Params.Input.Count < Inputs)
+            Params.RegisterInputParam(InputAt(Params.Input.Count));
 
-        while (base.Params.Output.Count < Outputs)
-            base.Params.RegisterOutputParam(OutputAt(base.Params.Output.Count));
+        while (Params.Output.Count < Outputs)
+            Params.RegisterOutputParam(OutputAt(Params.Output.Count));
 
-        base.Params.OnParametersChanged();
+        Params.OnParametersChanged();
     }
 
     /// <summary>
@@ -1102,21 +1101,21 @@ public sealed class StretchComponent : GH_Component, IGH_VariableParameterCompon
 
         // Input 1 is a Param_Integer exactly when automatic planes are on, so a mismatch between
         // the two means the wrong parameter is in place.
-        if (base.Params.Input[1] is Param_Integer != _automaticPlanes)
+        if (Params.Input[1] is Param_Integer != _automaticPlanes)
         {
             // Unregistering drops the old parameter's wires and data; the replacement arrives
             // unconnected.
-            base.Params.UnregisterInputParameter(base.Params.Input[1]);
-            base.Params.RegisterInputParam(_automaticPlanes ? (IGH_Param)CountInput() : PlaneInput(), 1);
+            Params.UnregisterInputParameter(Params.Input[1]);
+            Params.RegisterInputParam(_automaticPlanes ? (IGH_Param)CountInput() : PlaneInput(), 1);
             changed = true;
         }
 
         // Distance is a list input and Length an item input, so the access mode tells which of the
         // two is currently in slot 2.
-        if ((base.Params.Input[2].Access == GH_ParamAccess.item) != _stretchToLength)
+        if ((Params.Input[2].Access == GH_ParamAccess.item) != _stretchToLength)
         {
-            base.Params.UnregisterInputParameter(base.Params.Input[2]);
-            base.Params.RegisterInputParam(
+            Params.UnregisterInputParameter(Params.Input[2]);
+            Params.RegisterInputParam(
                 _stretchToLength ? (IGH_Param)LengthInput() : DistanceInput(),
                 2
             );
@@ -1124,7 +1123,7 @@ public sealed class StretchComponent : GH_Component, IGH_VariableParameterCompon
         }
 
         if (changed)
-            base.Params.OnParametersChanged();
+            Params.OnParametersChanged();
 
         if (expire)
             ExpireSolution(true);
@@ -1227,9 +1226,9 @@ public sealed class StretchComponent : GH_Component, IGH_VariableParameterCompon
         // undefined enum member.
         _axis = Enum.IsDefined(typeof(DivideAxis), axis) ? (DivideAxis)axis : DivideAxis.Longest;
 
-        bool flag = base.Read(reader);
+        bool read = base.Read(reader);
         RepairParameters();
-        return flag;
+        return read;
     }
 
     void Say(HashSet<string> said, GH_RuntimeMessageLevel level, string message)

@@ -278,7 +278,7 @@ namespace FacadeTools.Components
                 }
                 else if (carried[i] != null)
                 {
-                    foreach (var said2 in carried[i]) pair[said2.Key] = said2.Value;
+                    foreach (var entry in carried[i]) pair[entry.Key] = entry.Value;
                 }
 
                 // The warning is raised at most once per call, and only when reading off the
@@ -328,9 +328,9 @@ namespace FacadeTools.Components
                 if (reference != null) carried = Speech(reference.Attributes?.GetUserStrings());
             }
 
-            var point2 = Point3d.Unset;
-            return GH_Convert.ToPoint3d(goo, ref point2, GH_Conversion.Both)
-                ? point2
+            var converted = Point3d.Unset;
+            return GH_Convert.ToPoint3d(goo, ref converted, GH_Conversion.Both)
+                ? converted
                 : Point3d.Unset;
         }
 

@@ -79,9 +79,9 @@ internal sealed class UnifyAttributes : GH_ComponentAttributes
     {
         // Only left clicks are taken; anything else goes to the base behaviour so the usual canvas
         // handling still works.
-        if (e is null || e.Button != System.Windows.Forms.MouseButtons.Left)
+        if (e is null || e.Button != MouseButtons.Left)
         {
-            return base.RespondToMouseDown(sender, e!);
+            return base.RespondToMouseDown(sender, e);
         }
 
         PointF point = e.CanvasLocation;
