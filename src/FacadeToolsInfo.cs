@@ -17,7 +17,7 @@ public sealed class FacadeToolsAssemblyInfo : GH_AssemblyInfo
         "the way a sub-object gumball drag does, without refining a single surface." +
         Environment.NewLine + Environment.NewLine + Build.Full;
 
-    public override System.Drawing.Bitmap Icon => Iconography.Brand;
+    public override Bitmap Icon => Iconography.Brand;
 
     public override string AuthorName => "Sam Example";
     public override string AuthorContact => "author@facadetools.example";
@@ -56,7 +56,7 @@ public sealed class FacadeToolsPriority : GH_AssemblyPriority
             ComponentServer.AddCategoryShortName("Facade Tools", "Facade");
             ComponentServer.AddCategorySymbolName("Facade Tools", 'F');
         }
-        catch (Exception e) when (e is not System.OutOfMemoryException)
+        catch (Exception e) when (e is not OutOfMemoryException)
         {
             // A branding pass that throws must not take the assembly load with it.
             Rhino.RhinoApp.WriteLine($"Facade Tools: could not brand the ribbon tab ({e.Message}).");
@@ -74,6 +74,6 @@ public sealed class FacadeToolsPriority : GH_AssemblyPriority
         {
             Rhino.RhinoApp.WriteLine($"Facade Tools · {Build.Full}");
         }
-        catch (Exception e) when (e is not System.OutOfMemoryException) { }
+        catch (Exception e) when (e is not OutOfMemoryException) { }
     }
 }

@@ -14,7 +14,7 @@ internal static class Iconography
     static readonly Color Cut = Color.FromArgb(255, 228, 87, 46);
     static readonly Color Arrow = Color.FromArgb(255, 52, 130, 214);
 
-    static System.Drawing.Bitmap _brand;
+    static Bitmap _brand;
 
     /// <summary>
     /// The outline is the fill darkened to 62% per channel, so red 228 becomes 141.
@@ -149,7 +149,7 @@ internal static class Iconography
     /// The assembly's own mark: the embedded 24 px bitmap, or the drawn
     /// <see cref="Assembly"/> icon when the resource cannot be read.
     /// </summary>
-    public static System.Drawing.Bitmap Brand
+    public static Bitmap Brand
     {
         get
         {
@@ -175,7 +175,7 @@ internal static class Iconography
                         var buffer = new System.IO.MemoryStream();
                         stream.CopyTo(buffer);
                         buffer.Position = 0;
-                        _brand = new System.Drawing.Bitmap(buffer);
+                        _brand = new Bitmap(buffer);
                     }
             }
             catch (System.Exception e) when (e is not System.OutOfMemoryException) { }

@@ -187,7 +187,7 @@ namespace FacadeTools.Components
             {
                 graphics.DrawArc(pen, cx - r, cy - r, r * 2f, r * 2f, 40f, 280f);
                 // The arrowhead sits at the arc's 40° start, where the 80° gap in the ring begins.
-                double a = Math.PI * 40f / 180.0;
+                double a = Math.PI * 40.0 / 180.0;
                 PointF tip = new PointF(cx + (float)(r * Math.Cos(a)), cy + (float)(r * Math.Sin(a)));
                 graphics.DrawLines(pen, new PointF[] { new PointF(tip.X - 3.6f, tip.Y - 1.2f), tip, new PointF(tip.X + 0.6f, tip.Y - 3.8f) });
             }

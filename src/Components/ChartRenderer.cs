@@ -87,7 +87,7 @@ namespace FacadeTools.Components
             double peak = options.PercentAxis ? model.PeakFraction : model.PeakCount;
             if (peak <= 0 || double.IsNaN(peak) || double.IsInfinity(peak))
             {
-                axisMax = options.PercentAxis ? 1d : 1d;
+                axisMax = 1d;
                 ticks = desired;
                 step = axisMax / (desired - 1);
                 return;
@@ -266,7 +266,7 @@ namespace FacadeTools.Components
             }
 
             using (Pen marker = new Pen(BoundColour, 1.2f))
-            using (SolidBrush marker2 = new SolidBrush(BoundColour))
+            using (SolidBrush labelBrush = new SolidBrush(BoundColour))
             {
                 marker.DashStyle = DashStyle.Dot;
                 graphics.DrawLine(marker, lower, plot.Top, lower, plot.Bottom);
@@ -282,7 +282,7 @@ namespace FacadeTools.Components
                     // The upper limit never drops below plot.Left, so a label wider than the plot
                     // stays valid for Clamp and starts at the left edge.
                     densestX = Clamp(densestX, plot.Left, Math.Max(plot.Left, plot.Right - densestWidth));
-                    graphics.DrawString(densest, font, marker2, densestX, plot.Top - graphics.MeasureString(densest, font).Height + 1f);
+                    graphics.DrawString(densest, font, labelBrush, densestX, plot.Top - graphics.MeasureString(densest, font).Height + 1f);
                     // The densest-interval label takes the place of the per-bound labels.
                     return;
                 }
@@ -297,25 +297,25 @@ namespace FacadeTools.Components
                 float lineHeight = graphics.MeasureString(leftCell, font).Height;
                 float baseline = plot.Top - lineHeight + 1f;   // just above the plot
 
-                float a = lower - leftWidth - 2f;
-                float b = upper + 2f;
+                float leftX = lower - leftWidth - 2f;
+                float rightX = upper + 2f;
                 // The pair is joined when the left cell would run off the plot's left side, the
                 // right cell off its right side, or the two would come within 6 px of each other.
-                if (a < plot.Left || b + rightWidth > plot.Right || a + leftWidth + 6f > b)
+                if (leftX < plot.Left || rightX + rightWidth > plot.Right || leftX + leftWidth + 6f > rightX)
                 {
                     string joint = Percent(model.LowerPercent) + " - " + Percent(model.UpperPercent)
                         + "   " + FormatValue(model.LowerBound, span) + " - " + FormatValue(model.UpperBound, span);
                     float jointWidth = graphics.MeasureString(joint, font).Width;
                     float jointX = (lower + upper) / 2f - jointWidth / 2f;
                     jointX = Clamp(jointX, plot.Left, Math.Max(plot.Left, plot.Right - jointWidth));
-                    graphics.DrawString(joint, font, marker2, jointX, baseline);
+                    graphics.DrawString(joint, font, labelBrush, jointX, baseline);
                 }
                 else
                 {
                     // Each value just beyond its own mark, left value leftwards, right rightwards,
                     // sitting above the plot rectangle.
-                    graphics.DrawString(leftCell, font, marker2, a, baseline);
-                    graphics.DrawString(rightCell, font, marker2, b, baseline);
+                    graphics.DrawString(leftCell, font, labelBrush, leftX, baseline);
+                    graphics.DrawString(rightCell, font, labelBrush, rightX, baseline);
                 }
             }
         }

@@ -81,10 +81,9 @@ namespace FacadeTools.Components
             };
             Controls.Add(presets);
 
-            // Keep the 10 in step with the snap step in HistogramAttributes.RespondToMouseMove.
             var note = new Label
             {
-                Text = "Dragging the grip snaps to " + 10 + " px; hold Alt for fine control.",
+                Text = "Dragging the grip snaps to " + Snapping.Step + " px; hold Alt for fine control.",
                 ForeColor = SystemColors.GrayText,
                 Bounds = new Rectangle(12, 106, 276, 18),
             };

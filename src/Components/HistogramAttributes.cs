@@ -141,8 +141,8 @@ namespace FacadeTools.Components
             bool fine = (System.Windows.Forms.Control.ModifierKeys & System.Windows.Forms.Keys.Alt) == System.Windows.Forms.Keys.Alt;
             if (!fine)
             {
-                width = Snapping.Snap(width, 10);
-                height = Snapping.Snap(height, 10);
+                width = Snapping.Snap(width, Snapping.Step);
+                height = Snapping.Snap(height, Snapping.Step);
             }
 
             Chart.ChartSize = new Size(width, height);

@@ -266,12 +266,10 @@ namespace FacadeTools.Components
         {
             foreach (int factor in new[] { 1, 2, 3, 4 })
             {
-                // Copied into a local per iteration so each click handler keeps its own factor.
-                int captured = factor;
                 var item = new ToolStripMenuItem(
-                    captured + "×   " + (ChartSize.Width * captured) + " × "
-                    + (ChartSize.Height * captured) + " px");
-                item.Click += (s, e) => action(captured);
+                    factor + "×   " + (ChartSize.Width * factor) + " × "
+                    + (ChartSize.Height * factor) + " px");
+                item.Click += (s, e) => action(factor);
                 parent.DropDownItems.Add(item);
             }
         }
